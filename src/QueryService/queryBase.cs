@@ -1,0 +1,16 @@
+using Celestial.Common;
+using Celestial.DB.DataLib;
+using Celestial.Web;
+using CelestialDB;
+using System.Web;
+using System.Web.SessionState;
+
+namespace ajaxLib.QueryService
+{
+    // 12.11b
+
+    public class queryBase : queryBase0, IRequiresSessionState
+    {
+
+    }
+}
