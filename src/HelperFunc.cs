@@ -1,7 +1,5 @@
 using Celestial.Common;
 using Celestial.DB.DataLib;
-using Celestial.DBHelper;
-using Celestial.Orm;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

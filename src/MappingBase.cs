@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Data;
-using Celestial.Orm;
 
 namespace ajaxLib {
     /// <summary>

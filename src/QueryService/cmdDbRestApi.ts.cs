@@ -2,7 +2,6 @@ using ajaxLib.QueryService.DbRestApi;
 using Celestial.Common;
 using Celestial.DB;
 using Celestial.DB.DataLib;
-using Celestial.DB.Helper;
 using Celestial.Security;
 using Celestial.Threading;
 using Celestial.Web;
@@ -328,7 +327,7 @@ namespace ajaxLib.QueryService
       {
         using (CAdapter ad = new CAdapter())
         {
-          CmdDbRestApi.pr_ajax_cmd_update_usage(ad, gen_args.current_uid, gen_args.ajax_cmd_settings.ajax_cmd_id, gen_args.request.param.ToJSONString(), gen_args.url);
+          CmdDbRestApi.pr_ajax_cmd_update_usage(ad, gen_args.current_uid, gen_args.ajax_cmd_settings.ajax_cmd_id, HelperFunc.ToJSONString(gen_args.request.param), gen_args.url);
         }
       })));
     }
@@ -337,7 +336,7 @@ namespace ajaxLib.QueryService
     {
       GenerateArgs gen_args = stat as GenerateArgs;
 
-      string query_param = gen_args.request.param.ToJSONString();
+      string query_param = HelperFunc.ToJSONString(gen_args.request.param);
       bool should_cache = gen_args.ajax_cmd_settings.handling_incoming_data.IsFalse() && gen_args.ajax_cmd_settings.cache_data.IsTrue();
       string cache_key = null;
 
@@ -1564,7 +1563,7 @@ namespace ajaxLib.QueryService
         {
           using (CAdapter ad = new CAdapter())
           {
-            DataSet ds = AjaxCmdSettings.GetData(ad, current_uid, code, axn, url, is_logged_in: 1);
+            DataSet ds = AjaxCmdSettings.GetData(ad, current_uid, code, axn, url, is_in_use: 1);
             if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
             {
               a_result = new AjaxCmdSettings();

@@ -1,7 +1,6 @@
 using Celestial.Common;
 using Celestial.DB.DataLib;
 using Celestial.Web;
-using CelestialDB;
 using System.Web;
 using System.Web.SessionState;
 

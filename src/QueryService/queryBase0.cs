@@ -160,14 +160,14 @@ namespace ajaxLib.QueryService
             if (result == null || result.Length == 0) return;
             // Only bodies over 1400 characters are gzipped, roughly the point below which
             // compression gains little against packet size.
-            if (context.AcceptGZip() && result.Length > 1400)
+            if (HelperFunc.AcceptGZip(context) && result.Length > 1400)
             {
-                context.ItsGZipContent();
+                HelperFunc.ItsGZipContent(context);
                 HelperFunc.GZip(context.Response.OutputStream, result);
             }
             else
             {
-                context.ItsNotGZipContent();
+                HelperFunc.ItsNotGZipContent(context);
                 context.Response.Write(result);
             }
 
@@ -251,7 +251,7 @@ namespace ajaxLib.QueryService
                         // The order matters: arguments are extracted before the before, execute
                         // and after steps.
                         n2.ExtractArgs(p);
-                        n2.BeforeExec(p);
+                        n2.BeforeExec(p, null);
                         n2.Execute(p);
                         n2.AfterExec(p);
                     }
@@ -263,7 +263,7 @@ namespace ajaxLib.QueryService
                         string k;
                         if (rsp != null)
                         {
-                            k = rsp.ToJSONString();
+                            k = HelperFunc.ToJSONString(rsp);
                         }
                         else
                         {
@@ -322,7 +322,7 @@ namespace ajaxLib.QueryService
             JObject query;
             string content;
             string xx = string.Empty;
-            if (ctx.IsGZipContent())
+            if (HelperFunc.IsGZipContent(ctx))
             {
                 // Gzipped request bodies are unpacked before parsing.
                 content = HelperFunc.GUnZipToString(ctx.Request.InputStream);
@@ -402,7 +402,16 @@ namespace ajaxLib.QueryService
         }
 
         public virtual void OnInit() { }
-        public virtual void OnInitBuiltinServices() { }
+        public virtual void OnInitBuiltinServices()
+        {
+            CommandHandler.InitMappingV2("builtin", (m) =>
+            {
+                m.Add(new CmdPing());
+                m.Add(new CmdNewID());
+                m.Add(new CmdVersion());
+                m.Add(new CmdFileInfo());
+            });
+        }
 
         static bool? _enable_cors = null;
         /// <summary>

@@ -1,0 +1,76 @@
+using System;
+using ajaxLib.Common;
+using ajaxLib.QueryService;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace ajaxLib.Tests
+{
+    /// <summary>
+    /// Rules that need no server: the minifier and the JSON null/default converter.
+    /// </summary>
+    public class RuleTests
+    {
+        [Fact]
+        public void CssDropsCommentsAndBlankLinesAndBreaksAfterClosingBrace()
+        {
+            var m = new CMinifier();
+            string css = "/* head */\na {\n  color: red;\n}\n/* multi\n still comment\n*/\n\nb { x: 1 }\n// line\n";
+            Assert.Equal("a {color:red;}\nb { x:1 }\n", m.MinifyContents(css, MinifyContentTypeEnum.CSS));
+            Assert.Contains("@@ missing ';' symbol at line #8", m.GetStatus());
+        }
+
+        [Fact]
+        public void HtmlDropsCommentBlocksAndJoinsLines()
+        {
+            string html = "<!-- one -->\n<div>\n  <p>x</p>\n<!-- multi\nline -->\n</div>\n";
+            Assert.Equal("<div><p>x</p></div>", new CMinifier().MinifyContents(html, MinifyContentTypeEnum.HTML));
+        }
+
+        [Fact]
+        public void JsJoinsALineWithTheClosingBraceThatFollows()
+        {
+            string js = "// c\nfunction f() {\n  x = 1;\n}\n/* a\n b */\nvar y = 2;\ng(function () {\n  y++;\n});\n";
+            Assert.Equal("function f() {\nx = 1;}\nvar y = 2;\ng(function () {\ny++;});\n",
+                new CMinifier().MinifyContents(js, MinifyContentTypeEnum.JS));
+        }
+
+        [Fact]
+        public void UnknownTypeIsMinifiedAsMarkupAndEmptyGivesEmpty()
+        {
+            var m = new CMinifier();
+            Assert.Equal("<a>x</a>// kept", m.MinifyContents("<!-- c -->\n<a>x</a>\n// kept\n", MinifyContentTypeEnum.UKNOWN));
+            Assert.Equal(string.Empty, m.MinifyContents(null, MinifyContentTypeEnum.JS));
+        }
+
+        public class Model
+        {
+            public DateTime d { get; set; }
+            public Guid g { get; set; }
+            public int i { get; set; }
+            public decimal m { get; set; }
+        }
+
+        [Fact]
+        public void NullToDefaultReadsNullAndEmptyAsDefaults()
+        {
+            var o = JsonConvert.DeserializeObject<Model>("{\"d\":null,\"g\":\"\",\"i\":\"\",\"m\":1.5}", new NullToDefaultConverter());
+            Assert.Equal(DateTime.MinValue, o.d);
+            Assert.Equal(Guid.Empty, o.g);
+            Assert.Equal(0, o.i);
+            Assert.Equal(1.5m, o.m);
+            o = JsonConvert.DeserializeObject<Model>("{\"i\":\"7\",\"g\":\"5ca9724c-fb42-44db-82cc-58a6c56a2232\"}", new NullToDefaultConverter());
+            Assert.Equal(7, o.i);
+            Assert.Equal(new Guid("5ca9724c-fb42-44db-82cc-58a6c56a2232"), o.g);
+        }
+
+        [Fact]
+        public void NullToDefaultWritesDefaultDateAndGuidAsNull()
+        {
+            string s = JsonConvert.SerializeObject(new Model { i = 0 }, new NullToDefaultConverter());
+            Assert.Equal("{\"d\":null,\"g\":null,\"i\":0,\"m\":0.0}", s);
+            s = JsonConvert.SerializeObject(new Model { d = new DateTime(2024, 3, 5), i = 3 }, new NullToDefaultConverter());
+            Assert.StartsWith("{\"d\":\"2024-03-05T00:00:00\",\"g\":null,\"i\":3", s);
+        }
+    }
+}
