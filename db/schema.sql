@@ -136,4 +136,22 @@ BEGIN
   SELECT group_code, sess_name, data_type FROM ajax_cmd_sess;
 END //
 
+-- the README's example (web/Global.asax): a drop-down list and a paged data list of the commands
+DROP PROCEDURE IF EXISTS pr_example_cmd_cbo //
+CREATE PROCEDURE pr_example_cmd_cbo()
+BEGIN
+  SELECT c.cmd_code AS id, CONCAT(c.cmd_code, ' ', c.cmd_axn) AS text FROM ajax_cmd c ORDER BY c.cmd_code;
+END //
+
+DROP PROCEDURE IF EXISTS pr_example_cmd_list //
+CREATE PROCEDURE pr_example_cmd_list(pg_idx INT, pg_size INT, sort_fld VARCHAR(50), is_asc INT, is_in_use INT)
+BEGIN
+  DECLARE v_skip INT DEFAULT pg_idx * pg_size;
+  SELECT c.cmd_code, c.cmd_axn, c.module_id FROM ajax_cmd c WHERE c.is_in_use = is_in_use
+    ORDER BY CASE WHEN is_asc = 1 THEN IF(sort_fld = 'cmd_axn', c.cmd_axn, c.cmd_code) END,
+      CASE WHEN is_asc = 0 THEN IF(sort_fld = 'cmd_axn', c.cmd_axn, c.cmd_code) END DESC
+    LIMIT v_skip, pg_size;
+  SELECT COUNT(*) AS rec_count FROM ajax_cmd c WHERE c.is_in_use = is_in_use;
+END //
+
 DELIMITER ;

@@ -37,6 +37,11 @@ namespace ajaxLib.Tests
             Assert.Equal("ajaxLib", v.DeserializeData<AppInfo>().v1);
             Assert.Null(v.DeserializeList<JArray>());
 
+            // the example's typed command takes the model's own axn when none is passed
+            var note = new Proxy().PostToServer(new WebServiceProxyRequestArgs { code = "note", data = new { text = "hi", axn = "keep" } });
+            Assert.True(note.IsResultOk());
+            Assert.Equal("keep", note.GetResult());
+
             var failed = new Proxy().PostToServer(new WebServiceProxyRequestArgs { pass_through_args = "{\"code\":\"no-such\"}" });
             Assert.Equal("failed", failed.GetMsg());
         }
