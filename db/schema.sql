@@ -85,14 +85,16 @@ CREATE TABLE IF NOT EXISTS ajax_cmd_sess (
 
 DELIMITER //
 
--- six result sets, in the order AjaxCmdSettings.Parse reads them
+-- six result sets, in the order AjaxCmdSettings.Parse reads them; the action "status" asks about
+-- a run of the code's asynchronous command
 DROP PROCEDURE IF EXISTS pr_ajax_cmd_settings //
 CREATE PROCEDURE pr_ajax_cmd_settings(current_uid VARCHAR(255), cmd_code VARCHAR(50), cmd_axn VARCHAR(50),
   is_in_use INT, url VARCHAR(255), cmd_group VARCHAR(50))
 BEGIN
   DECLARE v_id CHAR(36);
   SELECT c.ajax_cmd_id INTO v_id FROM ajax_cmd c
-    WHERE c.cmd_code = cmd_code AND c.cmd_axn = IFNULL(cmd_axn, '') AND c.is_in_use = is_in_use LIMIT 1;
+    WHERE c.cmd_code = cmd_code AND c.is_in_use = is_in_use
+      AND (c.cmd_axn = IFNULL(cmd_axn, '') OR (cmd_axn = 'status' AND c.run_async = 1)) LIMIT 1;
   SELECT c.ajax_cmd_id, c.cmd_code, c.cmd_axn, c.run_async, c.require_sess, c.handling_incoming_data,
     c.skip_using_db_tx, c.cache_data, c.module_id FROM ajax_cmd c WHERE c.ajax_cmd_id = v_id;
   SELECT s.ajax_cmd_step_id, s.seq, s.sql_stm, s.return_msg, s.is_finalize_step, s.json_var_name

@@ -564,7 +564,7 @@ namespace ajaxLib {
                             var bFrag = jt.ToStr();
                             if (bFrag.IsTrue()) {
                                 ret[json_var] = ds0[tb_idx + 1];
-                                if (ds0.Count >= tb_idx + 2) {
+                                if (ds0.Count >= tb_idx + 3) {
                                     ja2 = (JArray)ds0[tb_idx + 2];
                                     if (ja2.Count > 0) {
                                         jt = null;

@@ -43,6 +43,25 @@ namespace ajaxLib.Tests
             Assert.Equal(string.Empty, m.MinifyContents(null, MinifyContentTypeEnum.JS));
         }
 
+        [Fact]
+        public void JsonAndGzipHelpersRoundTrip()
+        {
+            var m = HelperFunc.Deserialize<Model>(HelperFunc.Serialize(new Model { i = 4, m = 2.5m }));
+            Assert.Equal(4, m.i);
+            Assert.Equal(2.5m, m.m);
+            Assert.Equal(0, HelperFunc.Deserialize<Model>("{\"i\":null,\"g\":\"\"}").i);
+            Assert.Equal("{\"i\":4}", HelperFunc.ToJSONString(new Model { i = 4 }).Replace("\"d\":\"0001-01-01T00:00:00\",", ""));
+            Assert.Equal(3, (int)HelperFunc.FromJSON("{\"a\":3}")["a"]);
+            Assert.Null(HelperFunc.FromJSON("[1]"));
+            Assert.Null(HelperFunc.FromJSON("not json"));
+
+            var ms = new System.IO.MemoryStream();
+            HelperFunc.GZip(ms, "h\u00e9llo");
+            Assert.Equal(0x1f, ms.ToArray()[0]);
+            ms.Position = 0;
+            Assert.Equal("h\u00e9llo", HelperFunc.GUnZipToString(ms));
+        }
+
         public class Model
         {
             public DateTime d { get; set; }

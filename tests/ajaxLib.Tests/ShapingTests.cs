@@ -38,8 +38,11 @@ namespace ajaxLib.Tests
             Assert.Equal(2, ((JArray)r["list"]).Count);
             Assert.Equal(42, (int)r["rec_count"]);
             Assert.Null(r["count"]);
+            r = HelperFunc.CreateHierarchyStruct(new List<JArray> { A("[{'json_var':'list','is_paging_enable':1}]"), A("[{'x':1}]") });
+            Assert.Single((JArray)r["list"]);
+            Assert.Null(r["rec_count"]);
             r = HelperFunc.CreateHierarchyStruct(new List<JArray> { A("[{'x':1}]") });
-            Assert.Equal(1, ((JArray)r["list0"]).Count);
+            Assert.Single((JArray)r["list0"]);
         }
 
         [Fact]
