@@ -31,7 +31,7 @@ namespace Celestial.DB.DataLib
             DbTrans = (DbTransaction)tr;
         }
 
-        public static string ConnectionString()
+        private static string ConnectionString()
         {
             return ConfigurationManager.ConnectionStrings["main"].ConnectionString;
         }
@@ -67,18 +67,18 @@ namespace Celestial.DB.DataLib
             return this;
         }
 
-        public void BeginTrans()
+        internal void BeginTrans()
         {
             DbTrans = GetSharedDb2Interface().DbConn.BeginTransaction();
         }
 
-        public void CommitTrans()
+        internal void CommitTrans()
         {
             DbTrans.Commit();
             EndTrans();
         }
 
-        public void RollbackTrans()
+        internal void RollbackTrans()
         {
             if (DbTrans != null)
             {

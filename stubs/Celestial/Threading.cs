@@ -32,8 +32,8 @@ namespace Celestial.Threading
             this.state = state;
         }
 
-        public WaitCallback cb { get; private set; }
-        public object state { get; private set; }
+        internal WaitCallback cb { get; private set; }
+        internal object state { get; private set; }
     }
 
     /// <summary>

@@ -76,6 +76,28 @@ namespace ajaxLib.Tests
         }
 
         [Fact]
+        public void AResponseInstructionIsWrittenAsIs()
+        {
+            Server.Lay("t/raw.ashx", "<%@ WebHandler Language=\"C#\" Class=\"TestRaw\" %>\n" +
+                "// registers a command whose data is an IResponseInstruction\n" +
+                "public class TestRaw : System.Web.IHttpHandler {\n" +
+                "  public class Raw : ajaxLib.IResponseInstruction { public string response_type { get; set; } public string contents { get; set; } }\n" +
+                "  public class RawCmd : ajaxLib.CommandMapping {\n" +
+                "    public override void Execute(ajaxLib.CommandRequestArgs args) {\n" +
+                "      args.result.data = new Raw { response_type = \"text/plain\", contents = \"raw \" + args.GetAxn() };\n" +
+                "    }\n" +
+                "  }\n" +
+                "  public void ProcessRequest(System.Web.HttpContext c) {\n" +
+                "    if (ajaxLib.CommandHandler.GetMapItem(\"raw\") == null) ajaxLib.CommandHandler.AddMap(new RawCmd { code = \"raw\" });\n" +
+                "  }\n" +
+                "  public bool IsReusable { get { return false; } }\n}\n");
+            Assert.Equal(200, Server.Get("t/raw.ashx").status);
+            var r = Server.Get("query.ashx?code=raw&axn=x");
+            Assert.Equal("raw x", r.text);
+            Assert.StartsWith("text/plain", r.headers["Content-Type"]);
+        }
+
+        [Fact]
         public void PreflightGetsTheCrossDomainHeaders()
         {
             var r = Server.Send("OPTIONS", "query.ashx", headers: new Dictionary<string, string>
