@@ -50,7 +50,7 @@ namespace ajaxLib.Tests
             Assert.Equal(4, m.i);
             Assert.Equal(2.5m, m.m);
             Assert.Equal(0, HelperFunc.Deserialize<Model>("{\"i\":null,\"g\":\"\"}").i);
-            Assert.Equal("{\"i\":4}", HelperFunc.ToJSONString(new Model { i = 4 }).Replace("\"d\":\"0001-01-01T00:00:00\",", ""));
+            Assert.Equal("{\"i\":4}", HelperFunc.ToJSONString(new Model { i = 4 }));
             Assert.Equal(3, (int)HelperFunc.FromJSON("{\"a\":3}")["a"]);
             Assert.Null(HelperFunc.FromJSON("[1]"));
             Assert.Null(HelperFunc.FromJSON("not json"));
