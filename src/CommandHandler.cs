@@ -105,14 +105,15 @@ namespace ajaxLib
 
         public static void InitMappingV2(string svc_code, Action<List<CommandMapping>> initCallback)
         {
-            // Checked outside the lock, so two threads can both pass and the later one replaces
-            // the first service's list.
+            // Checked outside the lock, then again inside it, so the callback runs once per
+            // service.
             if (_code_mapV2.ContainsKey(svc_code) == true)
             {
                 return;
             }
             lock (_mappingV2_lock_obj)
             {
+                if (_code_mapV2.ContainsKey(svc_code)) return;
                 List<CommandMapping> maps = new List<CommandMapping>();
                 // Registered before the callback fills it, so a lookup under the same lock never
                 // sees a half-filled list.

@@ -62,9 +62,7 @@ namespace ajaxLib {
                             val = 0;
                         }
                     } else if (spp.data_type == typeof(decimal)) {
-                        // The decimal value is sent with DbType.Double, so the provider converts
-                        // it to the command's double type.
-                        p.DbType = DbType.Double;
+                        p.DbType = DbType.Decimal;
                         decimal dval;
                         if (decimal.TryParse(val.ToString(), out dval)) {
                             val = dval;
@@ -512,7 +510,7 @@ namespace ajaxLib {
                                 dl.Clear();
                             }
                             dl.Parse(tb_seq);
-                            if (ds0.Count >= tb_idx + 1) {
+                            if (ds0.Count >= tb_idx + 2) {
                                 ja2 = (JArray)ds0[tb_idx + 1];
                                 // Descriptor rows 0 and 1 nest result set i+1 under the rows of
                                 // result set i. Row 2 nests one level deeper, under the lists

@@ -295,6 +295,7 @@ namespace ajaxLib
                     if (File.Exists(file_name))
                     {
                         sb = new StringBuilder(File.ReadAllText(file_name));
+                        args.last_modified_on = CFuncs.GetFileModificationTime(file_name);
                     }
                     else
                     {
@@ -463,8 +464,8 @@ namespace ajaxLib
                 TemplateMapping map = GetMapItem(args.code);
                 if (map != null)
                 {
-                    string file_name = GetFileName(args.context, map.file_name);
-                    if (System.IO.File.Exists(file_name))
+                    string file_name = map.file_name.IsEmpty() ? null : GetFileName(args.context, map.file_name);
+                    if (map.ReadContents != null || System.IO.File.Exists(file_name))
                     {
                         if (map.ReadContents != null)
                         {
@@ -477,7 +478,7 @@ namespace ajaxLib
                             contents = new StringBuilder(System.IO.File.ReadAllText(file_name));
                         }
 
-                        HelperFunc.Cache(args, contents, _default_cache_data_expiry_minute, new CacheDependency(file_name));
+                        HelperFunc.Cache(args, contents, _default_cache_data_expiry_minute, file_name == null ? null : new CacheDependency(file_name));
 
                         return new StringBuilder(contents.ToString());
                     }
@@ -904,7 +905,7 @@ namespace ajaxLib.WebServiceProxy
 
             string formdataTemplate = "Content-Disposition: form-data; name=" +
                                            "\"{0}\"; filename=\"{1}\"\r\n" +
-                                           " Content-Type: application/octet-stream\r\n\r\n";
+                                           "Content-Type: application/octet-stream\r\n\r\n";
 
             memStream.Write(boundarybytes, 0, boundarybytes.Length);
 
@@ -925,7 +926,9 @@ namespace ajaxLib.WebServiceProxy
                     memStream.Write(buffer, 0, bytesRead);
                 }
 
-                memStream.Write(boundarybytes, 0, boundarybytes.Length);
+                // the last part ends with the closing boundary
+                var boundarybytes2 = i < files.Length - 1 ? boundarybytes : System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+                memStream.Write(boundarybytes2, 0, boundarybytes2.Length);
                 fileStream.Close();
             }
 

@@ -43,7 +43,7 @@ namespace ajaxLib.Common {
           else if(str.StartsWith("//")) {
             flag = true;
           }
-          else if(str.StartsWith("/*")) {
+          else if(str.StartsWith("/*") && (!str.Contains("*/") || str.IndexOf("*/") == str.Length - 2)) {
             flag = true;
             if(!str.Contains("*/")) {
               isNewLine = false;
@@ -52,7 +52,7 @@ namespace ajaxLib.Common {
               isNewLine = true;
             }
           }
-          else if(str.EndsWith("*/")) {
+          else if(!isNewLine && str.EndsWith("*/")) {
             flag = true;
             isNewLine = true;
           }
@@ -105,7 +105,7 @@ namespace ajaxLib.Common {
           if(str.Length ==  0 || str == "\r") {
             flag = true;
           }
-          else if(str.StartsWith("<!--")) {
+          else if(str.StartsWith("<!--") && (!str.Contains("-->") || str.IndexOf("-->") == str.Length - 3)) {
             flag = true;
             if(!str.Contains("-->")) {
               isNewLine = false;
@@ -114,7 +114,7 @@ namespace ajaxLib.Common {
               isNewLine = true;
             }
           }
-          else if(str.EndsWith("-->")) {
+          else if(!isNewLine && str.EndsWith("-->")) {
             flag = true;
             isNewLine = true;
           }
@@ -157,7 +157,7 @@ namespace ajaxLib.Common {
           else if(str.StartsWith("//")) {
             flag = true;
           }
-          else if(str.StartsWith("/*")) {
+          else if(str.StartsWith("/*") && (!str.Contains("*/") || str.IndexOf("*/") == str.Length - 2)) {
             flag = true;
             if(!str.Contains("*/")) {
               isNewLine = false;
@@ -166,7 +166,7 @@ namespace ajaxLib.Common {
               isNewLine = true;
             }
           }
-          else if(str.EndsWith("*/")) {
+          else if(!isNewLine && str.EndsWith("*/")) {
             flag = true;
             isNewLine = true;
           }

@@ -87,6 +87,7 @@ namespace ajaxLib.Feed
                         channel[0] = channel[0].Trim();
                     return;
                 }
+                channel = channel.Select(n => string.IsNullOrWhiteSpace(n) ? CHANNEL_ID_DEFAULT : n.Trim()).ToArray();
                 var x0 = channel.Distinct().ToArray();
                 if (x0.Length != channel.Count())
                 {
@@ -139,7 +140,7 @@ namespace ajaxLib.Feed
             {
                 Reset();
                 raw_msg = msg0;
-                msg = JsonConvert.DeserializeObject<MsgObject>(msg0);
+                msg = JsonConvert.DeserializeObject<MsgObject>(msg0) ?? new MsgObject();
                 if (!string.IsNullOrWhiteSpace(msg.cmd)) msg.cmd = msg.cmd.ToLower();
                 if (!string.IsNullOrWhiteSpace(msg.axn)) msg.axn = msg.axn.ToLower();
                 if (!string.IsNullOrWhiteSpace(msg.axn2)) msg.axn2 = msg.axn2.ToLower();
@@ -307,6 +308,7 @@ namespace ajaxLib.Feed
                         Thread.Sleep(30);
                         retry++;
                     }
+                    if (retry == 10) throw new TimeoutException();
                 }
                 catch
                 {
@@ -395,9 +397,9 @@ namespace ajaxLib.Feed
             public void LeaveChannel(ChannelObject ch)
             {
                 if (channel_id == null || channel_id.Count == 0) return;
-                var cnt0 = channel_id.Count;
                 lock (cn_id)
                 {
+                    var cnt0 = channel_id.Count;
                     for (var i = cnt0 - 1; i >= 0; i--)
                     {
                         if (IsStrEqual(ch.id, channel_id[i]))

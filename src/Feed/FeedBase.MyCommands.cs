@@ -453,7 +453,7 @@ namespace ajaxLib.Feed
 
             // check Max channel
             var cnt0 = GetChannelCount(cn.feed_id);
-            if (cnt0 > MaxChannel())
+            if (cnt0 >= MaxChannel())
             {
                 var s0 = "Already reached the maximum of channel";
                 incoming_msg.SetOutgoingMsg(s0);
@@ -510,6 +510,7 @@ namespace ajaxLib.Feed
                 await cn.SendMsg(msg_obj, s0);
                 return;
             }
+            ch0.id = ch0.id.Trim();
             if (IsStrEqual(ch0.id, CHANNEL_ID_DEFAULT) || IsStrEqual(ch0.id, CHANNEL_ID_SYS_ADM))
             {
                 // cannot delete these two channels
@@ -520,7 +521,6 @@ namespace ajaxLib.Feed
                 return;
             }
 
-            ch0.id = ch0.id.Trim();
             var ch2 = FindChannel(ch0.id, cn.feed_id);
             if (ch2 == null)
             {
@@ -533,6 +533,14 @@ namespace ajaxLib.Feed
             if (ch2.channel_type_id == CHANNEL_TYPE_SYSTEM)
             {
                 var s0 = "access_deny";
+                incoming_msg.SetOutgoingMsg(s0);
+                s0 = ToJSON(incoming_msg.msg.outgoing_data);
+                await cn.SendMsg(msg_obj, s0);
+                return;
+            }
+            if (!ch2.IsAdmin(cn.uid))
+            {
+                var s0 = "This function is for channel admin only";
                 incoming_msg.SetOutgoingMsg(s0);
                 s0 = ToJSON(incoming_msg.msg.outgoing_data);
                 await cn.SendMsg(msg_obj, s0);

@@ -44,6 +44,7 @@ namespace ajaxLib.Feed
             var cn = new MyConnectionObject(socket, sess_id, feed_id);
             AddConnection(cn);
             incoming_msg = new IncomingMsgObject(cn);
+            var msg_partial = false;
 
             try
             {
@@ -51,6 +52,7 @@ namespace ajaxLib.Feed
                 {
                     try
                     {
+                        msg_partial = false;
                         // Do a receive loop
                         var receive_result = await socket.ReceiveAsync(buffer, cn.cxl_token.Token);
                         if (socket.State == WebSocketState.Open)
@@ -65,7 +67,8 @@ namespace ajaxLib.Feed
                             }
 
                             buffer2.Append(buffer, receive_result.Count);
-                            if (!receive_result.EndOfMessage) continue;
+                            msg_partial = !receive_result.EndOfMessage;
+                            if (msg_partial) continue;
 
                             await DoProcessIncomingRequest(cn, incoming_msg, buffer2, receive_result);
                             if (incoming_msg.kill_connection) break;
@@ -85,19 +88,24 @@ namespace ajaxLib.Feed
                     }
                     finally
                     {
-                        cleanup();
+                        // the fragments of a message are kept until its last frame
+                        if (!msg_partial) cleanup();
                     }
                 }
+                RemoveConnection(cn);
             }
-            catch (AbortWSProcessException) { }
+            catch (AbortWSProcessException)
+            {
+                RemoveConnection(cn);
+            }
             catch (Exception ex)
             {
-                if (ex.GetType() == typeof(OperationCanceledException))
+                if (ex is OperationCanceledException)
                 {
                 }
                 else
                 {
-                    Debug.WriteLine(string.Format("{0}-" + ex.Message, DateTime.Now.ToString("d/MMM/yy @ HH:mm:ss.fff")));
+                    Debug.WriteLine(string.Format("{0}-{1}", DateTime.Now.ToString("d/MMM/yy @ HH:mm:ss.fff"), ex.Message));
                 }
 
                 if (cn != null)

@@ -33,7 +33,7 @@ namespace ajaxLib.Feed
                     return;
                 }
                 var origin_s0 = ToStr(context.Request.Headers["origin"]);
-                Debug.WriteLine(string.Format("{0}-origin=" + origin_s0, DateTime.Now.ToString("d/MMM/yy @ HH:mm:ss.fff")));
+                Debug.WriteLine(string.Format("{0}-origin={1}", DateTime.Now.ToString("d/MMM/yy @ HH:mm:ss.fff"), origin_s0));
                 if (w0 == ORIGIN_GATE_CONTROL_SAME_ORIGIN || OnCheckOrigin == null)
                 {
                     var url_s0 = context.Request.Url.ToString().ToLower();

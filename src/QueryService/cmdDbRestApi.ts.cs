@@ -351,6 +351,8 @@ namespace ajaxLib.QueryService
           if (cached_result != null)
           {
             gen_args.result.data = cached_result;
+            gen_args.result.msg = "ok";
+            gen_args.gen_status = STATE_DONE;
             return;
           }
         }
@@ -389,6 +391,7 @@ namespace ajaxLib.QueryService
           else if (dbResult != CDbFuncs.DbProcessResult.Success)
           {
             gen_args.result.msg = "failed";
+            gen_args.gen_status = STATE_CRASH;
           }
         }
       }
@@ -1277,7 +1280,7 @@ namespace ajaxLib.QueryService
               // link_with_base decides if to link with the first element of set, or all elements in set
               bool link_with_base = (header_row[FLD_LINK_WITH_BASE].ToStr()).ToInt().ToBool();
               bool flattern = (header_row[FLD_FLAT].ToStr()).ToInt().ToBool();
-              if (ds0.Count >= (tb_idx + 1))
+              if (ds0.Count >= (tb_idx + 2))
               {
                 master_tb = ds0[tb_idx + 1];
                 if (tb_idx < 2)
@@ -1505,7 +1508,7 @@ namespace ajaxLib.QueryService
       GenerateArgs result = null;
       CThreadFuncs.LockAndExecute(_sess_lock_obj, () =>
       {
-        result = _sess_list.Where(n => n.req_sess_id.IsEqual(id)).FirstOrDefault();
+        if (_sess_list != null) result = _sess_list.Where(n => n.req_sess_id.IsEqual(id)).FirstOrDefault();
       });
       return result;
     }
@@ -1623,7 +1626,8 @@ namespace ajaxLib.QueryService
         {
           if (_ajax_cmd_sess_list == null)
           {
-            _ajax_cmd_sess_list = new List<AjaxCmdSess>();
+            // published only once loaded, so a failed load is tried again by the next caller
+            var sess_list = new List<AjaxCmdSess>();
             using (CAdapter ad = new CAdapter())
             {
               DataTable dt = ad.GetTable("exec pr_ajax_cmd_sess");
@@ -1631,7 +1635,7 @@ namespace ajaxLib.QueryService
               {
                 foreach (DataRow r0 in dt.Rows)
                 {
-                  _ajax_cmd_sess_list.Add(new AjaxCmdSess()
+                  sess_list.Add(new AjaxCmdSess()
                   {
                     group_code = r0["group_code"].ToStr(),
                     sess_name = r0["sess_name"].ToStr(),
@@ -1640,6 +1644,7 @@ namespace ajaxLib.QueryService
                 }
               }
             }
+            _ajax_cmd_sess_list = sess_list;
             _ajax_cmd_sess_ready = true;
           }
         });

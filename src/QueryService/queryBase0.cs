@@ -367,7 +367,7 @@ namespace ajaxLib.QueryService
                 {
                     // content should be url user params
 
-                    if (content.Contains("&"))
+                    if (content.Contains("="))
                     {
                         var pairs = content.Split('&');
                         string[] pp;

@@ -201,6 +201,14 @@ namespace ajaxLib.Tests
             Assert.Equal(0, (int)step["step_idx"]);
             Assert.Equal("ok", (string)step["result"]);
             Assert.Equal((int)data[0]["result"][0]["order_id"] + 1, (int)step["order_id"]);
+
+            // the steps that a line drills down to join that line's result
+            string lines_code = Db.Unique("order_");
+            OrderCmd(lines_code);
+            var line = Assert.Single((JArray)Call(lines_code, "[{\"name\":\"" + Db.Unique("L") + "\",\"lines\":[{\"sku\":\"x\"},{\"sku\":\"y\"}]}]")["data"]);
+            Assert.Equal(new[] { 0, 1 }, line["result"].Select(n => (int)n["step_idx"]));
+            var item_line = line["result"][1]["item_line"];
+            Assert.Equal((int)item_line[0]["line_id"] + 1, (int)item_line[1]["line_id"]);
         }
 
         [Fact]
@@ -236,6 +244,22 @@ namespace ajaxLib.Tests
             Assert.Equal("ok", (string)done["msg"]);
             Assert.Equal("done", (string)done["data"]["result"][0]["state"]);
             Assert.Equal("Invalid process session", (string)Server.Query("{\"code\":\"" + code + "\"," + status + "}")["msg"]);
+
+            // a run whose result is in the cache is done too
+            string cached = Db.Unique("slowc_");
+            Db.AddStep(Db.AddCmd(cached, run_async: 1, cache: 1), 1, "t_slow");
+            for (int run = 0; run < 2; run++)
+            {
+                string cached_status = "{\"code\":\"" + cached + "\",\"axn\":\"status\",\"id\":\"" + (string)Call(cached)["data"]["req_sess_id"] + "\"}";
+                done = Server.Query(cached_status);
+                for (int i = 0; i < 50 && (int)done["data"]["status"] != 3; i++)
+                {
+                    Thread.Sleep(200);
+                    done = Server.Query(cached_status);
+                }
+                Assert.Equal("ok", (string)done["msg"]);
+                Assert.Equal("done", (string)done["data"]["result"][0]["state"]);
+            }
         }
 
         [Fact]
@@ -245,7 +269,9 @@ namespace ajaxLib.Tests
             Db.AddStep(Db.AddCmd(code, cache: 1), 1, "t_count");
             var first = Call(code)["data"].ToString();
             Db.Exec("INSERT INTO t_order (name) VALUES (@p0)", Db.Unique("C"));
-            Assert.Equal(first, Call(code)["data"].ToString());
+            var again = Call(code);
+            Assert.Equal(first, again["data"].ToString());
+            Assert.Equal("ok", (string)again["msg"]);
             string plain = Db.Unique("nocache_");
             Db.AddStep(Db.AddCmd(plain), 1, "t_count");
             long n = (long)Call(plain)["data"][0]["n"];
@@ -302,6 +328,19 @@ namespace ajaxLib.Tests
             }
             Assert.Equal(2, n);
             Assert.Contains(code, (string)Db.Exec("SELECT query_param FROM ajax_cmd_usage WHERE ajax_cmd_id = @p0 LIMIT 1", cmd));
+
+            // when the session names cannot be read, the next call reads them again
+            Server.Get("t/sess.ashx?name=t_branch&value=B8", cookies);
+            Db.Exec("RENAME TABLE ajax_cmd_sess TO ajax_cmd_sess_off");
+            try
+            {
+                Assert.NotEqual("ok", (string)Call(code, "{\"branch\":\"\"}", cookies: cookies)["msg"]);
+            }
+            finally
+            {
+                Db.Exec("RENAME TABLE ajax_cmd_sess_off TO ajax_cmd_sess");
+            }
+            Assert.Equal("B8", (string)Call(code, "{\"branch\":\"\"}", cookies: cookies)["data"][0]["branch"]);
         }
     }
 }

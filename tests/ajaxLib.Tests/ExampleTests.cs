@@ -31,11 +31,29 @@ namespace ajaxLib.Tests
         [Fact]
         public void TemplateNotModifiedSinceTheFileTimeAndUnknownCode()
         {
-            Server.Get("example.ashx?job=template&code=hello");
+            // as a browser asks again: with the Last-Modified it was given
+            string given = Server.Get("example.ashx?job=template&code=hello").headers["Last-Modified"];
+            var r = Server.Send("GET", "example.ashx?job=template&code=hello", headers: new Dictionary<string, string> { { "If-Modified-Since", given } });
+            Assert.Equal(304, r.status);
             string since = File.GetLastWriteTime(Path.Combine(Server.WebDir, "template", "hello.html")).ToUniversalTime().ToString("r");
-            var r = Server.Send("GET", "example.ashx?job=template&code=hello", headers: new Dictionary<string, string> { { "If-Modified-Since", since } });
+            r = Server.Send("GET", "example.ashx?job=template&code=hello", headers: new Dictionary<string, string> { { "If-Modified-Since", since } });
             Assert.Equal(304, r.status);
             Assert.Equal(500, Server.Get("example.ashx?job=template&code=no-such").status);
+        }
+
+        [Fact]
+        public void TemplateContentsByCodeComeFromTheMappingsCallback()
+        {
+            Server.Lay("t/tpl.ashx", "<%@ WebHandler Language=\"C#\" Class=\"TestTpl\" %>\n" +
+                "// a template that its mapping's ReadContents gives, with no file, read by code\n" +
+                "public class TestTpl : System.Web.IHttpHandler {\n" +
+                "  public void ProcessRequest(System.Web.HttpContext c) {\n" +
+                "    if (ajaxLib.TemplateHandler.GetMapItem(\"by_callback\") == null)\n" +
+                "      ajaxLib.TemplateHandler.AddMap(new ajaxLib.TemplateMapping { code = \"by_callback\", ReadContents = () => \"<p>made</p>\" });\n" +
+                "    c.Response.Write(ajaxLib.TemplateHandler.GetTemplateContentsByCode(new ajaxLib.TemplateRequestArgs(c, null)));\n" +
+                "  }\n" +
+                "  public bool IsReusable { get { return false; } }\n}\n");
+            Assert.Equal("<p>made</p>", Server.Get("t/tpl.ashx?code=by_callback").text);
         }
 
         [Fact]

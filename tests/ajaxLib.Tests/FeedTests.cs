@@ -183,6 +183,8 @@ namespace ajaxLib.Tests
             Assert.Equal("ok", (string)cy.Ask("{'cmd':'channel','axn':'leave','data':{'id':'" + room + "'}}")["msg"]);
 
             Assert.Equal("access_deny", Msg(ada.Ask("{'cmd':'channel','axn':'delete','data':{'id':'$default'}}")));
+            Assert.Equal("access_deny", Msg(ada.Ask("{'cmd':'channel','axn':'delete','data':{'id':' $default '}}")));
+            Assert.Equal("This function is for channel admin only", Msg(cy.Ask("{'cmd':'channel','axn':'delete','data':{'id':'" + room + "'}}")));
             Assert.Equal("ok", (string)ada.Ask("{'cmd':'channel','axn':'delete','data':{'id':'" + room + "'}}")["msg"]);
             Assert.Equal("The channel does not exist", Msg(ada.Ask("{'cmd':'channel','axn':'join','data':{'id':'" + room + "'}}")));
         }

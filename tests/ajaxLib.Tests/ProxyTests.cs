@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using ajaxLib.WebServiceProxy;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -84,6 +87,29 @@ namespace ajaxLib.Tests
             string s = new WebServiceProxyBase().PostMultipleFiles(Server.BaseUrl + "query.ashx?code=new-id", new[] { f, f });
             Guid g;
             Assert.True(Guid.TryParse((string)JObject.Parse(s)["data"], out g));
+
+            // the body as it is sent: each part's headers, and the closing boundary at its end
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:8097/");
+            listener.Start();
+            try
+            {
+                var got = Task.Run(() =>
+                {
+                    var c = listener.GetContext();
+                    string body = new StreamReader(c.Request.InputStream).ReadToEnd();
+                    c.Response.Close(Encoding.UTF8.GetBytes("{}"), false);
+                    return new[] { c.Request.ContentType, body };
+                });
+                new WebServiceProxyBase().PostMultipleFiles("http://127.0.0.1:8097/", new[] { f, f });
+                string boundary = got.Result[0].Substring(got.Result[0].IndexOf("boundary=") + 9);
+                Assert.EndsWith("hello\r\n--" + boundary + "--\r\n", got.Result[1]);
+                Assert.Contains("filename=\"upload.txt\"\r\nContent-Type: application/octet-stream\r\n\r\nhello\r\n--" + boundary + "\r\n", got.Result[1]);
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
     }
 }

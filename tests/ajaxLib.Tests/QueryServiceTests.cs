@@ -32,6 +32,8 @@ namespace ajaxLib.Tests
 
             var form = Server.Send("POST", "query.ashx", Encoding.UTF8.GetBytes("code=new-id&x=1"), "application/x-www-form-urlencoded");
             Assert.True(Guid.TryParse((string)form.json["data"], out g));
+            var one_field = Server.Send("POST", "query.ashx", Encoding.UTF8.GetBytes("code=new-id"), "application/x-www-form-urlencoded");
+            Assert.True(Guid.TryParse((string)one_field.json["data"], out g));
 
             var ms = new MemoryStream();
             HelperFunc.GZip(ms, "{\"code\":\"new-id\"}");

@@ -15,23 +15,23 @@ namespace ajaxLib.Tests
         public void CssDropsCommentsAndBlankLinesAndBreaksAfterClosingBrace()
         {
             var m = new CMinifier();
-            string css = "/* head */\na {\n  color: red;\n}\n/* multi\n still comment\n*/\n\nb { x: 1 }\n// line\n";
-            Assert.Equal("a {color:red;}\nb { x:1 }\n", m.MinifyContents(css, MinifyContentTypeEnum.CSS));
-            Assert.Contains("@@ missing ';' symbol at line #8", m.GetStatus());
+            string css = "/* head */\na {\n  color: red;\n  margin: 0; /* m */\n  /* p */ padding: 0;\n}\n/* multi\n still comment\n*/\n\nb { x: 1 }\n// line\n";
+            Assert.Equal("a {color:red;margin:0; /* m *//* p */ padding:0;}\nb { x:1 }\n", m.MinifyContents(css, MinifyContentTypeEnum.CSS));
+            Assert.Contains("@@ missing ';' symbol at line #10", m.GetStatus());
         }
 
         [Fact]
         public void HtmlDropsCommentBlocksAndJoinsLines()
         {
-            string html = "<!-- one -->\n<div>\n  <p>x</p>\n<!-- multi\nline -->\n</div>\n";
-            Assert.Equal("<div><p>x</p></div>", new CMinifier().MinifyContents(html, MinifyContentTypeEnum.HTML));
+            string html = "<!-- one -->\n<div>\n  <p>x</p>\n  <b>y</b> <!-- y -->\n<!-- z --> <i>z</i>\n<!-- multi\nline -->\n</div>\n";
+            Assert.Equal("<div><p>x</p><b>y</b> <!-- y --><!-- z --> <i>z</i></div>", new CMinifier().MinifyContents(html, MinifyContentTypeEnum.HTML));
         }
 
         [Fact]
         public void JsJoinsALineWithTheClosingBraceThatFollows()
         {
-            string js = "// c\nfunction f() {\n  x = 1;\n}\n/* a\n b */\nvar y = 2;\ng(function () {\n  y++;\n});\n";
-            Assert.Equal("function f() {\nx = 1;}\nvar y = 2;\ng(function () {\ny++;});\n",
+            string js = "// c\nfunction f() {\n  x = 1;\n}\n/* a\n b */\nvar y = 2;\ny = 3; /* three */\n/* four */ y = 4;\ng(function () {\n  y++;\n});\n";
+            Assert.Equal("function f() {\nx = 1;}\nvar y = 2;\ny = 3; /* three */\n/* four */ y = 4;\ng(function () {\ny++;});\n",
                 new CMinifier().MinifyContents(js, MinifyContentTypeEnum.JS));
         }
 

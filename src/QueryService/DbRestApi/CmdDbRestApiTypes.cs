@@ -81,6 +81,7 @@ namespace ajaxLib.QueryService.DbRestApi {
           rst = out_param as JArray;
         }
         // find the result array of the current gen_args.data_line_idx:        
+        JArray jarr = null;
         if (rst.Count > 0) {
           foreach (JToken n in rst) {
             JObject o0 = n as JObject;
@@ -94,27 +95,31 @@ namespace ajaxLib.QueryService.DbRestApi {
                     if (jo0 != null) {
                       int step_idx0 = jo0["step_idx"].ToInt();
                       if (step_idx0 == step_idx) {
-                        return jo0;
+                        // reused, and still wrapped in its item line below
+                        goto store_found;
                       }
                     }
                   }
+                  jarr = o_rst;
                 }
               }
             }
           }
         }
 
-        // start to create new line-item
-        JObject jo_new_line = new JObject();
-        jo_new_line["data_idx"] = gen_args.data_line_idx;
-        rst.Add(jo_new_line);
+        // start to create new line-item, unless the data line has one: then the step joins its result array
         jo0 = new JObject();
         jo0["step_idx"] = step_idx;
-        JArray jarr = new JArray();
+        if (jarr == null) {
+          JObject jo_new_line = new JObject();
+          jo_new_line["data_idx"] = gen_args.data_line_idx;
+          rst.Add(jo_new_line);
+          jarr = new JArray();
+          jo_new_line["result"] = jarr;
+          jo_new_line["modified_on"] = DateTime.Now;
+          jo_new_line["modified_by"] = gen_args.current_uid;
+        }
         jarr.Add(jo0);
-        jo_new_line["result"] = jarr;
-        jo_new_line["modified_on"] = DateTime.Now;
-        jo_new_line["modified_by"] = gen_args.current_uid;
       }
       else {
         // the default return object is single JSON
@@ -127,6 +132,7 @@ namespace ajaxLib.QueryService.DbRestApi {
         }
       }
 
+      store_found:
       if (append_out_param_as_array && rt_val0 != null) {
         // in this case, the out-param will be wrapped in a data scheme of {item_line:{<out-param> [,<out-param> ...}}
         JToken j;
@@ -146,8 +152,11 @@ namespace ajaxLib.QueryService.DbRestApi {
         } else {          
           arrItemLine = new JArray();
           jo0["item_line"] = arrItemLine;
-          jo0 = new JObject();
-          arrItemLine.Add(jo0);
+          // the output takes the slot of its seq, as above
+          do {
+            jo0 = new JObject();
+            arrItemLine.Add(jo0);
+          } while (arrItemLine.Count < rt_val0["seq"].ToInt());
         }
       }      
 
