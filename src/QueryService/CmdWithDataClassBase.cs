@@ -36,7 +36,6 @@ namespace ajaxLib.QueryService
                 // Keeps any msg the handler set and fills "ok" only when it left it empty.
                 if (args.result.msg.IsEmpty())
                 {
-                    // fix: 20.4a
                     // set to "ok" only if msg is empty, otherwise keep it
                     args.result.msg = "ok";
 

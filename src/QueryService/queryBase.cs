@@ -6,8 +6,6 @@ using System.Web.SessionState;
 
 namespace ajaxLib.QueryService
 {
-    // 12.11b
-
     public class queryBase : queryBase0, IRequiresSessionState
     {
 

@@ -195,7 +195,7 @@ namespace ajaxLib.QueryService
                     p.Data["jsondata"] = tkn;
                     p.Data["jsondata_found"] = true;
                     p.Data["jsondata0"] = args;
-                    // the jsonp data is for singular connection.581: set "jsondata0" too
+                    // the jsonp data is for singular connection: set "jsondata0" too
                 }
                 else
                 {
@@ -209,7 +209,6 @@ namespace ajaxLib.QueryService
                 else
                     p.Data["axn"] = context.Request.QueryString["axn"].ToStr();
 
-                // 3.8f
                 if (args.TryGetValue("axn2", out tkn))
                     p.Data["axn2"] = tkn;
                 else
