@@ -137,8 +137,7 @@ namespace ajaxLib
         /// <returns></returns>
         public static CommandMapping GetMapItem(string code)
         {
-            CommandMapping map = null;
-            map = DoGetMapItem(_mapping_lock_obj, _code_map, code);
+            CommandMapping map = DoGetMapItem(_mapping_lock_obj, _code_map, code);
             if (map != null)
             {
                 return map;
@@ -176,7 +175,7 @@ namespace ajaxLib
                     var m2 = c as CommandMapping;
                     try
                     {
-                        var m0 = map as MappingBase;
+                        var m0 = map;
                         map = m2;
                         // code is excluded from CopyTo and set here.
                         m2.code = m0.code; ;

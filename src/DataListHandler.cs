@@ -93,8 +93,7 @@ namespace ajaxLib
         public static string GetDataListInSerializeFormat<T>(DataList result, HttpContext context, IDbCommand cmd, List<ColumnHeader> col_format) where T : class, new()
         {
             result = GetDataList<T>(result, context, cmd, col_format);
-            string ss = result.Serialize();
-            return ss;            
+            return result.Serialize();
         }
 
         public static DataList GetDataList<T>(DataList result, HttpContext context, IDbCommand cmd, List<ColumnHeader> col_format) where T : class, new()
@@ -320,8 +319,7 @@ namespace ajaxLib
         /// <returns></returns>
         public static DataListMapping GetMapItem(string code)
         {
-            DataListMapping map = _code_map.Where(n => n.code.ToLower() == code.ToLower()).FirstOrDefault();
-            return map;
+            return _code_map.Where(n => n.code.ToLower() == code.ToLower()).FirstOrDefault();
         }
 
         public static Dictionary<string, string> SaveQueryParamToSession(DataListRequestArgs args)

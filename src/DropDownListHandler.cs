@@ -27,8 +27,7 @@ namespace ajaxLib
         public static string GetDataListInSerializeFormat(HttpContext context, IDbConnection cn)
         {
             List<DropDownListItem> rs = GetDataList(context, cn);
-            string ss = Serialize(rs);
-            return ss;
+            return Serialize(rs);
         }
 
         public static List<DropDownListItem> GetDataList(HttpContext context, IDbConnection cn)
@@ -135,8 +134,7 @@ namespace ajaxLib
         /// <returns></returns>
         public static DropDownListMapping GetMapItem(string code)
         {
-            DropDownListMapping map = _code_map.Where(n => n.code.ToLower() == code.ToLower()).FirstOrDefault();
-            return map; 
+            return _code_map.Where(n => n.code.ToLower() == code.ToLower()).FirstOrDefault();
         }
 
         public static int default_cache_data_expiry_minute

@@ -184,13 +184,12 @@ namespace ajaxLib {
 
         #region serilize / deserialize
         public static string Serialize(object result) {
-            string s = JsonConvert.SerializeObject(result);
-            return s;
+            return JsonConvert.SerializeObject(result);
         }
 
         public static T Deserialize<T>(string s) {
             // NullToDefaultConverter is applied while deserializing.
-            return (T)JsonConvert.DeserializeObject<T>(s, new QueryService.NullToDefaultConverter());
+            return JsonConvert.DeserializeObject<T>(s, new QueryService.NullToDefaultConverter());
         }
 
         /// <summary>
@@ -201,11 +200,10 @@ namespace ajaxLib {
         public static string ToJSONString(object result) {
             // Omits null and default-valued members, so 0, false and null fields disappear from
             // the output.
-            string json = JsonConvert.SerializeObject(result, Formatting.None, new JsonSerializerSettings {
+            return JsonConvert.SerializeObject(result, Formatting.None, new JsonSerializerSettings {
                 NullValueHandling = NullValueHandling.Ignore,
                 DefaultValueHandling = DefaultValueHandling.Ignore
             });
-            return json;
         }
 
         /// <summary>
@@ -511,12 +509,12 @@ namespace ajaxLib {
                             }
                             dl.Parse(tb_seq);
                             if (ds0.Count >= tb_idx + 2) {
-                                ja2 = (JArray)ds0[tb_idx + 1];
+                                ja2 = ds0[tb_idx + 1];
                                 // Descriptor rows 0 and 1 nest result set i+1 under the rows of
                                 // result set i. Row 2 nests one level deeper, under the lists
                                 // built by the previous merge.
                                 if (tb_idx < 2) { //special case for multi cmd master detail query
-                                    ja3 = (JArray)ds0[tb_idx];
+                                    ja3 = ds0[tb_idx];
                                     foreach (JToken jrm in ja3) {
                                         dl.ReadMasterValue(jrm);
                                         var seleted = dl.GetMathes(ja2);
@@ -527,7 +525,7 @@ namespace ajaxLib {
                                         }
                                         jrm[json_var] = master_list;
                                     }
-                                    ja2_for_3 = (JArray)ja3;
+                                    ja2_for_3 = ja3;
                                     json_var_for_3 = json_var;
                                 } else if (tb_idx == 2) {
                                     foreach (JToken jrm0 in ja2_for_3) {
@@ -563,7 +561,7 @@ namespace ajaxLib {
                             if (bFrag.IsTrue()) {
                                 ret[json_var] = ds0[tb_idx + 1];
                                 if (ds0.Count >= tb_idx + 3) {
-                                    ja2 = (JArray)ds0[tb_idx + 2];
+                                    ja2 = ds0[tb_idx + 2];
                                     if (ja2.Count > 0) {
                                         jt = null;
                                         jr2 = (JObject)ja2[0];

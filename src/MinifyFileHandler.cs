@@ -132,8 +132,7 @@ namespace ajaxLib {
             }
             string cnt = CFuncs.ReadFromFile(f);
             CMinifier cp = new CMinifier();
-            string s2 = cp.MinifyContents(cnt, type);
-            return s2;
+            return cp.MinifyContents(cnt, type);
         }
 
 
@@ -271,8 +270,7 @@ namespace ajaxLib {
                 if (CFuncs.IsFileExists(f)) {
                     try {
                         string s = CFuncs.ReadFromFile(f);
-                        MinifyFile ret = JsonConvert.DeserializeObject<MinifyFile>(s, new QueryService.NullToDefaultConverter());
-                        return ret;
+                        return JsonConvert.DeserializeObject<MinifyFile>(s, new QueryService.NullToDefaultConverter());
                     } catch (Exception e) {
                         CLogEx.AppendError(e);
                     }

@@ -90,8 +90,7 @@ namespace ajaxLib
             }
 
             var minifier = new ajaxLib.Common.CMinifier();
-            string contents_mini = minifier.MinifyContents(contents0, content_type);
-            return contents_mini;
+            return minifier.MinifyContents(contents0, content_type);
         }
     }
 
@@ -368,8 +367,7 @@ namespace ajaxLib
         {
             lock (_mapping_lock_obj)
             {
-                TemplateMapping map = _code_map.Where(n => n.code.ToLower() == code.ToLower()).FirstOrDefault();
-                return map;
+                return _code_map.Where(n => n.code.ToLower() == code.ToLower()).FirstOrDefault();
             }
         }
 

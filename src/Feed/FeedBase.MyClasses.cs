@@ -322,17 +322,13 @@ namespace ajaxLib.Feed
             public async Task SendMsg(MsgObject o, string msg)
             {
                 if (msg == null || msg.Length == 0) return;
-                var b2 = Encoding.UTF8.GetBytes(msg);
-                ArraySegment<byte> buffer2 = new ArraySegment<byte>(b2);
-                await SendRawMsg(buffer2, throw_ex: true);
-                var has_sa = HasSysAdminOnline();
-                if (has_sa)
+                await SendRawMsg(new ArraySegment<byte>(Encoding.UTF8.GetBytes(msg)), throw_ex: true);
+                if (HasSysAdminOnline())
                 {
-                    var x0 = new MyConnectionObject[] { this };
                     CcSysAdminChannel(new SysAdminMsgObject()
                     {
                         sender = this,
-                        recipient = x0,
+                        recipient = new MyConnectionObject[] { this },
                         msg_obj = o,
                         msg_str = msg
                     });
@@ -348,8 +344,7 @@ namespace ajaxLib.Feed
                     o.request_id = msg_obj.request_id;
                 }
 
-                var o2 = ToJSON(o);
-                await SendMsg(msg_obj, o2);
+                await SendMsg(msg_obj, ToJSON(o));
             }
 
             public async Task ReplyToCaller(IncomingMsgObject incoming_msg, MsgObject msg_obj)
@@ -378,8 +373,7 @@ namespace ajaxLib.Feed
 
             public long GetRequestCount()
             {
-                var readOut = Interlocked.Read(ref request_cnt);
-                return readOut;
+                return Interlocked.Read(ref request_cnt);
             }
 
             public void JoinChannel(ChannelObject ch)

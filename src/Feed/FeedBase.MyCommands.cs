@@ -384,8 +384,7 @@ namespace ajaxLib.Feed
 
         private static async Task DoCmd_my_status(MyConnectionObject cn, IncomingMsgObject incoming_msg)
         {
-            var x0 = cn.GetMyStatus();
-            incoming_msg.SetOutgoingRawData(x0);
+            incoming_msg.SetOutgoingRawData(cn.GetMyStatus());
             incoming_msg.ResetForCmdProcess();
             if (OnProcessCmd != null)
             {

@@ -39,12 +39,11 @@ namespace ajaxLib.Feed
 
         private static string ToJSON(object o)
         {
-            var out0 = JsonConvert.SerializeObject(o
+            return JsonConvert.SerializeObject(o
                 , new JsonSerializerSettings
                 {
                     NullValueHandling = NullValueHandling.Ignore
                 });
-            return out0;
         }
 
         #region "Connection"

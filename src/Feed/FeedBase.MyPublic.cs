@@ -97,8 +97,7 @@ namespace ajaxLib.Feed
             {
                 l = _channel_sa.conn_list.ToArray();
             }
-            var z0 = ToJSON(state2);
-            buffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(z0));
+            buffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(ToJSON(state2)));
             foreach (var sa in l)
             {
                 Task.Run(async () =>

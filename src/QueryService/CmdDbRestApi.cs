@@ -76,16 +76,12 @@ namespace ajaxLib.QueryService
 
     public static CommandMapping GetMapItemFromDb(CommandRequestArgs args)
     {
-      CommandMapping result = null;
-
       string code = args.code;
       string axn = args.GetAxn();
       string current_uid = CFuncs.GetCurrentUid();
       string url = GetUrlFromArgs(args);
 
-      result = GetAjaxCmd(code, axn, current_uid, url);
-
-      return result;
+      return GetAjaxCmd(code, axn, current_uid, url);
     }
 
     public bool SkipSecurityCheckpoint
@@ -540,7 +536,7 @@ namespace ajaxLib.QueryService
 
           if (data_param != null && data_param.TryGetValue(p.caller_param_name, out ctoken))
           {
-            user_value = (object)ctoken.Value<object>();
+            user_value = ctoken.Value<object>();
           }
           else if (p.get_value_from_prev_step.IsTrue() && result != null && result.out_param != null)
           {
@@ -552,11 +548,11 @@ namespace ajaxLib.QueryService
             {
               if (o_out_param.TryGetValue(p.caller_param_name, out tok))
               {
-                user_value = (object)tok.Value<object>();
+                user_value = tok.Value<object>();
               }
               else if (p.out_param_name.IsNotEmpty() && o_out_param.TryGetValue(p.out_param_name, out tok))
               {
-                user_value = (object)tok.Value<object>();
+                user_value = tok.Value<object>();
               }
 
               if (user_value == null)
@@ -574,11 +570,11 @@ namespace ajaxLib.QueryService
                         o_out_param = oot[idx] as JObject;
                         if (o_out_param.TryGetValue(p.caller_param_name, out tok))
                         {
-                          user_value = (object)tok.Value<object>();
+                          user_value = tok.Value<object>();
                         }
                         else if (p.out_param_name.IsNotEmpty() && o_out_param.TryGetValue(p.out_param_name, out tok))
                         {
-                          user_value = (object)tok.Value<object>();
+                          user_value = tok.Value<object>();
                         }
 
                         if (user_value == null)
@@ -1136,7 +1132,7 @@ namespace ajaxLib.QueryService
                 }
                 else if (fld_type == typeof(Guid))
                 {
-                  Guid n = (Guid)val.ToGuid();
+                  Guid n = val.ToGuid();
                   if (n.IsEmpty())
                   {
                     continue;
@@ -1374,7 +1370,7 @@ namespace ajaxLib.QueryService
       JToken ctoken = null;
       if (header_row.TryGetValue(FLD_IS_PAGING_ENABLE, out ctoken))
       {
-        string is_paging_enable = (string)ctoken.ToStr();
+        string is_paging_enable = ctoken.ToStr();
         if (is_paging_enable.IsTrue())
         {
           result.ds[json_var] = ds0[tb_idx + 1];

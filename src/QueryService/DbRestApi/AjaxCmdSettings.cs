@@ -217,15 +217,13 @@ namespace ajaxLib.QueryService.DbRestApi {
       if (finalize_step_idx < 0) {
         return null;
       }
-      AjaxCmdSettingsStep r = steps.Where(n => n.seq == finalize_step_idx).FirstOrDefault();
-      return r;
+      return steps.Where(n => n.seq == finalize_step_idx).FirstOrDefault();
     }
 
     #region DB
     public static DataSet GetData(CAdapter ad, string current_uid, string cmd_code, string axn, string url, int is_in_use = 1, string cmd_group = null) {
       using (DbCommand cmd = pr_ajax_cmd_settings(ad, current_uid, cmd_code, axn, is_in_use, url, cmd_group)) {
-        DataSet ds = ad.GetDataSet(cmd);
-        return ds;
+        return ad.GetDataSet(cmd);
       }
     }
     /// <summary>
