@@ -260,15 +260,15 @@ namespace ajaxLib.Feed
             var x_i = 0;
             if (int.TryParse(x_s, out x_i))
             {
-                if (x_i < 0 || x_i > 2)
+                if (x_i < ORIGIN_GATE_CONTROL_SAME_ORIGIN || x_i > ORIGIN_GATE_CONTROL_APP_CONTROL)
                 {
-                    x_i = 0;
+                    x_i = ORIGIN_GATE_CONTROL_SAME_ORIGIN;
                 }
                 origin_gate_control = x_i;
             }
             else
             {
-                origin_gate_control = 0;
+                origin_gate_control = ORIGIN_GATE_CONTROL_SAME_ORIGIN;
             }
             return origin_gate_control.Value;
         }

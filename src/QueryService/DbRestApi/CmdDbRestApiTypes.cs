@@ -140,7 +140,7 @@ namespace ajaxLib.QueryService.DbRestApi {
         if (jo0.TryGetValue("item_line", out j)) {
           arrItemLine = j as JArray;
           // locate the output by step index, fit the dynamically data-size
-          int line_idx = rt_val0["seq"].ToInt() - 1;
+          int line_idx = rt_val0[CmdDbRestApi.FLD_SEQ].ToInt() - 1;
           if (line_idx < arrItemLine.Count) {
             jo0 = arrItemLine[line_idx] as JObject;
           } else {
@@ -156,7 +156,7 @@ namespace ajaxLib.QueryService.DbRestApi {
           do {
             jo0 = new JObject();
             arrItemLine.Add(jo0);
-          } while (arrItemLine.Count < rt_val0["seq"].ToInt());
+          } while (arrItemLine.Count < rt_val0[CmdDbRestApi.FLD_SEQ].ToInt());
         }
       }      
 
