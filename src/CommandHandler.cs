@@ -169,16 +169,16 @@ namespace ajaxLib
                 {
                     // Returns a new instance of the mapping's type so per-request state set by
                     // Init or Execute is not shared; requires a parameterless constructor.
-                    object c = Activator.CreateInstance(map.GetType());
-                    CFuncsExtension.CopyTo(map, c, new string[] { "code" });
+                    object instance = Activator.CreateInstance(map.GetType());
+                    CFuncsExtension.CopyTo(map, instance, new string[] { "code" });
 
-                    var m2 = c as CommandMapping;
+                    var copy = instance as CommandMapping;
                     try
                     {
-                        var m0 = map;
-                        map = m2;
+                        var original = map;
+                        map = copy;
                         // code is excluded from CopyTo and set here.
-                        m2.code = m0.code; ;
+                        copy.code = original.code;
                     }
                     catch { }
                 }

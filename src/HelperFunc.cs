@@ -517,9 +517,9 @@ namespace ajaxLib {
                                     ja3 = ds0[tb_idx];
                                     foreach (JToken jrm in ja3) {
                                         dl.ReadMasterValue(jrm);
-                                        var seleted = dl.GetMathes(ja2);
+                                        var selected = dl.GetMathes(ja2);
                                         master_list = new JArray();
-                                        foreach (JToken jrx in seleted) {
+                                        foreach (JToken jrx in selected) {
                                             dl.RemoveLinkFld(jrx);
                                             master_list.Add(jrx);
                                         }
@@ -531,9 +531,9 @@ namespace ajaxLib {
                                     foreach (JToken jrm0 in ja2_for_3) {
                                         foreach (JToken jrm in (JArray)jrm0[json_var_for_3]) {
                                             dl.ReadMasterValue(jrm);
-                                            var seleted = dl.GetMathes(ja2);
+                                            var selected = dl.GetMathes(ja2);
                                             master_list = new JArray();
-                                            foreach (JToken jrx in seleted) {
+                                            foreach (JToken jrx in selected) {
                                                 dl.RemoveLinkFld(jrx);
                                                 master_list.Add(jrx);
                                             }
@@ -557,8 +557,8 @@ namespace ajaxLib {
                         // Descriptor row i+1 is then skipped so that the count set is not emitted
                         // as a list.
                         if (jr.TryGetValue(FLD_IS_PAGING_ENABLE, out jt)) {
-                            var bFrag = jt.ToStr();
-                            if (bFrag.IsTrue()) {
+                            var is_paging_enable = jt.ToStr();
+                            if (is_paging_enable.IsTrue()) {
                                 ret[json_var] = ds0[tb_idx + 1];
                                 if (ds0.Count >= tb_idx + 3) {
                                     ja2 = ds0[tb_idx + 2];
@@ -596,9 +596,9 @@ namespace ajaxLib {
             dl.Parse(merge_fld);
             foreach (JToken jt in master_list) {
                 dl.ReadMasterValue(jt);
-                var seleted = dl.GetMathes(sub_tb);
+                var selected = dl.GetMathes(sub_tb);
                 JArray ja = new JArray();
-                foreach (JToken jrx in seleted) {
+                foreach (JToken jrx in selected) {
                     dl.RemoveLinkFld(jrx);
                     ja.Add(jrx);
                 }

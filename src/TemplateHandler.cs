@@ -181,15 +181,15 @@ namespace ajaxLib
                     if (!string.IsNullOrEmpty(args.context.Request.Headers["If-Modified-Since"]))
                     {
                         CultureInfo provider = CultureInfo.InvariantCulture;
-                        var d0 = DateTime.ParseExact(args.context.Request.Headers["If-Modified-Since"], "r", provider).ToLocalTime();
+                        var if_modified_since = DateTime.ParseExact(args.context.Request.Headers["If-Modified-Since"], "r", provider).ToLocalTime();
 
                         string file_name = GetFileName(args.context, map.file_name);
                         if (CFuncs.IsFileExists(file_name))
                         {
                             cache_obj.last_modified_on = CFuncs.GetFileModificationTime(file_name);
                         }
-                        var t0 = d0 - cache_obj.last_modified_on;
-                        if ((int)t0.TotalSeconds == 0)
+                        var diff = if_modified_since - cache_obj.last_modified_on;
+                        if ((int)diff.TotalSeconds == 0)
                         {
                             // Client cache is okay
                             args.context.Response.StatusCode = 304;

@@ -18,14 +18,14 @@ namespace ajaxLib.Common {
       StringBuilder sb = new StringBuilder(500000);
       String[] Lines;
       int k;
-      bool flag;
+      bool skipLine;
       bool isNewLine;
-      bool flag1;
+      bool breakAfter;
       string str;
       Lines = contents0.Split('\n');
-      flag = false;
+      skipLine = false;
       isNewLine = true;
-      flag1 = false;
+      breakAfter = false;
       k = -1;
       try {
         // Lines are visited one at a time; k starts at -1 so the first pass reads index 0.
@@ -33,18 +33,18 @@ namespace ajaxLib.Common {
           k = k + 1;
           str = Lines[k].Trim().Replace(": ", ":");
           if(isNewLine) {
-            flag = false;
+            skipLine = false;
           }
           // Trim already removes a trailing '\r' from CRLF input, so a blank CRLF line is caught
           // by the length test.
           if(str.Length ==  0 || str == "\r") {
-            flag = true;
+            skipLine = true;
           }
           else if(str.StartsWith("//")) {
-            flag = true;
+            skipLine = true;
           }
           else if(str.StartsWith("/*") && (!str.Contains("*/") || str.IndexOf("*/") == str.Length - 2)) {
-            flag = true;
+            skipLine = true;
             if(!str.Contains("*/")) {
               isNewLine = false;
             }
@@ -53,22 +53,22 @@ namespace ajaxLib.Common {
             }
           }
           else if(!isNewLine && str.EndsWith("*/")) {
-            flag = true;
+            skipLine = true;
             isNewLine = true;
           }
           else if(str.EndsWith("{")) {
-            flag1 = false;
+            breakAfter = false;
           }
           else if(str.StartsWith("}")) {
-            flag1 = true;
+            breakAfter = true;
           }
           else if(!str.EndsWith(";")) {
             // The reported number is the zero-based index into the split lines.
             AppendStatus("@@ missing ';' symbol at line #" + k.ToString());
           }
-          if(!flag) {
+          if(!skipLine) {
             sb.Append(str);
-            if(flag1) {
+            if(breakAfter) {
               sb.Append("\n");
             }
           }
@@ -88,11 +88,11 @@ namespace ajaxLib.Common {
       StringBuilder sb = new StringBuilder(500000);
       String[] Lines;
       int k;
-      bool flag;
+      bool skipLine;
       bool isNewLine;
       string str;
       Lines = contents0.Split('\n');
-      flag = false;
+      skipLine = false;
       isNewLine = true;
       k = -1;
       try {
@@ -100,13 +100,13 @@ namespace ajaxLib.Common {
           k = k + 1;
           str = Lines[k].Trim();
           if(isNewLine) {
-            flag = false;
+            skipLine = false;
           }
           if(str.Length ==  0 || str == "\r") {
-            flag = true;
+            skipLine = true;
           }
           else if(str.StartsWith("<!--") && (!str.Contains("-->") || str.IndexOf("-->") == str.Length - 3)) {
-            flag = true;
+            skipLine = true;
             if(!str.Contains("-->")) {
               isNewLine = false;
             }
@@ -115,10 +115,10 @@ namespace ajaxLib.Common {
             }
           }
           else if(!isNewLine && str.EndsWith("-->")) {
-            flag = true;
+            skipLine = true;
             isNewLine = true;
           }
-          if(!flag) {
+          if(!skipLine) {
             sb.Append(str);
           }
         }
@@ -136,29 +136,29 @@ namespace ajaxLib.Common {
       StringBuilder sb = new StringBuilder(500000);
       String[] Lines;
       int k;
-      bool flag, flagnl;
+      bool skipLine, appendNewLine;
       bool isNewLine;
       string str;
       Lines = contents0.Split('\n');
-      flag = false;
+      skipLine = false;
       isNewLine = true;
       k = -1;
       try {
         while(k + 1 < Lines.Length) {
           k = k + 1;
           str = Lines[k].Trim();
-          flagnl = true;
+          appendNewLine = true;
           if(isNewLine) {
-            flag = false;
+            skipLine = false;
           }
           if(str.Length ==  0 || str == "\r") {
-            flag = true;
+            skipLine = true;
           }
           else if(str.StartsWith("//")) {
-            flag = true;
+            skipLine = true;
           }
           else if(str.StartsWith("/*") && (!str.Contains("*/") || str.IndexOf("*/") == str.Length - 2)) {
-            flag = true;
+            skipLine = true;
             if(!str.Contains("*/")) {
               isNewLine = false;
             }
@@ -167,24 +167,24 @@ namespace ajaxLib.Common {
             }
           }
           else if(!isNewLine && str.EndsWith("*/")) {
-            flag = true;
+            skipLine = true;
             isNewLine = true;
           }
           else {
             // Look ahead: when the next line only closes a block, no newline is written, so "}"
             // joins the current line. For example, "x = 1;" followed by "}" becomes "x = 1;}".
             if(k + 1 < Lines.Length) {
-              var tstr = Lines[k + 1].Trim();
-              if(tstr.Length > 0) {
-                if(tstr == "}" || tstr == "};" || tstr == "});") {
-                  flagnl = false;
+              var nextLine = Lines[k + 1].Trim();
+              if(nextLine.Length > 0) {
+                if(nextLine == "}" || nextLine == "};" || nextLine == "});") {
+                  appendNewLine = false;
                 }
               }
             }
           }
-          if(!flag) {
+          if(!skipLine) {
             sb.Append(str);
-            if(flagnl) {
+            if(appendNewLine) {
               sb.Append("\n");
             }
           }

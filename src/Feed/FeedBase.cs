@@ -24,8 +24,8 @@ namespace ajaxLib.Feed
             ArgsObject args0 = new ArgsObject(feed_id, context);
 
             #region "Origin checking"
-            var w0 = OriginGateControl();
-            if (w0 == ORIGIN_GATE_CONTROL_APP_CONTROL || w0 == ORIGIN_GATE_CONTROL_SAME_ORIGIN)
+            var gate_control = OriginGateControl();
+            if (gate_control == ORIGIN_GATE_CONTROL_APP_CONTROL || gate_control == ORIGIN_GATE_CONTROL_SAME_ORIGIN)
             {
                 if (context.Request.Headers.AllKeys.Where(n => IsStrEqual(n, "origin")).Count() == 0)
                 {
@@ -34,7 +34,7 @@ namespace ajaxLib.Feed
                 }
                 var origin_s0 = ToStr(context.Request.Headers["origin"]);
                 Debug.WriteLine(string.Format("{0}-origin={1}", DateTime.Now.ToString("d/MMM/yy @ HH:mm:ss.fff"), origin_s0));
-                if (w0 == ORIGIN_GATE_CONTROL_SAME_ORIGIN || OnCheckOrigin == null)
+                if (gate_control == ORIGIN_GATE_CONTROL_SAME_ORIGIN || OnCheckOrigin == null)
                 {
                     var url_s0 = context.Request.Url.ToString().ToLower();
                     if (!url_s0.StartsWith(origin_s0))

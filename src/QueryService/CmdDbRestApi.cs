@@ -1017,7 +1017,7 @@ namespace ajaxLib.QueryService
 
     private void DoGetDataList(CAdapter ad, GenerateArgs gen_args, MergeDataList result)
     {
-      List<JArray> ds1 = null;
+      List<JArray> ds = null;
       int step_idx = 1;
 
       foreach (AjaxCmdSettingsStep step in gen_args.ajax_cmd_settings.steps)
@@ -1034,21 +1034,21 @@ namespace ajaxLib.QueryService
           double perf_fill_param = watch.Elapsed.TotalMilliseconds;
           watch.Restart();
 
-          if (ds1 == null)
+          if (ds == null)
           {
-            ds1 = new List<JArray>();
+            ds = new List<JArray>();
           }
           else
           {
-            ds1.Clear();
+            ds.Clear();
           }
 
-          DoLoadDataFromDb(cmd, ds1, ad, gen_args, step);
+          DoLoadDataFromDb(cmd, ds, ad, gen_args, step);
 
           double perf_exec = watch.Elapsed.TotalMilliseconds;
           watch.Restart();
 
-          CreateDataStructure(gen_args, ds1, result);
+          CreateDataStructure(gen_args, ds, result);
 
           double perf_create_struct = watch.Elapsed.TotalMilliseconds;
           Debug.WriteLine(String.Format("CmdDbRestApi.DoGetDataList() => step_idx={0} => fill_param_ms={1}, exec_ms={2}, create_struct_ms={3}", step_idx, perf_fill_param, perf_exec, perf_create_struct));
@@ -1421,14 +1421,14 @@ namespace ajaxLib.QueryService
       RequestObject req = new RequestObject();
       req.param = args.Data["jsondata0"] as JObject;
 
-      GenerateArgs result1 = GetSess(req.id);
-      if (result1 == null)
+      GenerateArgs gen_args = GetSess(req.id);
+      if (gen_args == null)
       {
         args.result.msg = "Invalid process session";
       }
       else
       {
-        int stat = result1.gen_status;
+        int stat = gen_args.gen_status;
 
         if (stat == STATE_NONE)
         {
@@ -1460,10 +1460,10 @@ namespace ajaxLib.QueryService
           args.result.data = new
           {
             status = stat,
-            result = result1.result.data
+            result = gen_args.result.data
           };
-          args.result.msg = result1.result.msg;
-          RemoveSess(result1.req_sess_id);
+          args.result.msg = gen_args.result.msg;
+          RemoveSess(gen_args.req_sess_id);
         }
         else if (stat == STATE_CRASH)
         {
@@ -1471,8 +1471,8 @@ namespace ajaxLib.QueryService
           {
             status = stat
           };
-          args.result.msg = result1.result.msg;
-          RemoveSess(result1.req_sess_id);
+          args.result.msg = gen_args.result.msg;
+          RemoveSess(gen_args.req_sess_id);
         }
       }
     }

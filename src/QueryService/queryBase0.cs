@@ -56,17 +56,17 @@ namespace ajaxLib.QueryService
                 // A fresh response replaces any partial one; the hook can mark the error handled
                 // to keep its own msg, and decides whether it is logged.
                 rsp = new CommandResponse();
-                var q = OnHandleException(rsp, x);
-                if (q == null) // default handling
+                var handling = OnHandleException(rsp, x);
+                if (handling == null) // default handling
                 {
                     CLogEx.AppendError(x);
                     rsp.msg = "failed";
                 }
                 else
                 {
-                    if (q.log_err) CLogEx.AppendError(x);
+                    if (handling.log_err) CLogEx.AppendError(x);
                     
-                    if (q.Handled.IsFalse())
+                    if (handling.Handled.IsFalse())
                         rsp.msg = "failed";
                 }
             }
@@ -79,11 +79,11 @@ namespace ajaxLib.QueryService
                 {
                     // A command can return an IResponseInstruction in data to bypass the JSON
                     // envelope and set its own content type.
-                    var y = rsp.data as IResponseInstruction;
-                    if (y.IsNotNull())
+                    var instruction = rsp.data as IResponseInstruction;
+                    if (instruction.IsNotNull())
                     {
-                        context.Response.ContentType = y.response_type;
-                        WriteResponse(context, y.contents);
+                        context.Response.ContentType = instruction.response_type;
+                        WriteResponse(context, instruction.contents);
                         return;
 
                     }
@@ -218,30 +218,30 @@ namespace ajaxLib.QueryService
 
                 // look for binded svc (event handler related...) based on the code
 
-                var n2 = CommandHandler.GetMapItem(p.code);
+                var map = CommandHandler.GetMapItem(p.code);
                 // Commands not registered in code are looked up in the database only when
                 // db_rest_api_enable is set.
-                if ((n2 == null) && (IsDbRestApiEnable()))
+                if ((map == null) && (IsDbRestApiEnable()))
                 {
-                    n2 = CmdDbRestApi.GetMapItemFromDb(p);
+                    map = CmdDbRestApi.GetMapItemFromDb(p);
 
                 }
-                if (n2 != null)
+                if (map != null)
                 {
                     Debug.WriteLine(string.Format("{0}-cmd svc code=> {1}, axn={2}..", DateTime.Now.ToString("d/MMM/yy @ HH:mm:ss.fff"), p.code, p.GetAxn()));
                     if (IsDebugQuery())
                     {
                         CLogEx.AppendAuditLog(string.Format("request_id={3} => cmd svc code=> {0}, axn={1}, request json={2}", p.code, p.GetAxn(), args.ToStr(), p.request_id));
                     }
-                    n2.Init(p);
+                    map.Init(p);
                     if (IsDebugQuery())
                     {
                         CLogEx.AppendAuditLog(string.Format("request_id={0} => init() => OK", p.request_id));
                     }
-                    p.CmdMap = n2;
+                    p.CmdMap = map;
                     // If the security check fails, no handler step runs and the untouched default
                     // result is returned.
-                    if (n2.SecurityCheckpoint(p))
+                    if (map.SecurityCheckpoint(p))
                     {
                         if (IsDebugQuery())
                         {
@@ -249,26 +249,26 @@ namespace ajaxLib.QueryService
                         }
                         // The order matters: arguments are extracted before the before, execute
                         // and after steps.
-                        n2.ExtractArgs(p);
-                        n2.BeforeExec(p, null);
-                        n2.Execute(p);
-                        n2.AfterExec(p);
+                        map.ExtractArgs(p);
+                        map.BeforeExec(p, null);
+                        map.Execute(p);
+                        map.AfterExec(p);
                     }
 
                     rsp = p.result;
 
                     if (IsDebugQuery())
                     {
-                        string k;
+                        string rsp_json;
                         if (rsp != null)
                         {
-                            k = HelperFunc.ToJSONString(rsp);
+                            rsp_json = HelperFunc.ToJSONString(rsp);
                         }
                         else
                         {
-                            k = "empty??";
+                            rsp_json = "empty??";
                         }
-                        CLogEx.AppendAuditLog(string.Format("request_id={0} => result => {1}", p.request_id, k));
+                        CLogEx.AppendAuditLog(string.Format("request_id={0} => result => {1}", p.request_id, rsp_json));
 
                     }
 
@@ -303,10 +303,10 @@ namespace ajaxLib.QueryService
             if (_debug_query.HasValue == false)
             {
 
-                string x = CFuncs.ReadConfig("debug_query");
-                if (x.IsEmpty())
-                    x = "0";
-                _debug_query = x.ToBool();
+                string config_value = CFuncs.ReadConfig("debug_query");
+                if (config_value.IsEmpty())
+                    config_value = "0";
+                _debug_query = config_value.ToBool();
             }
             return _debug_query.Value;
 
@@ -320,14 +320,14 @@ namespace ajaxLib.QueryService
         {
             JObject query;
             string content;
-            string xx = string.Empty;
+            string debug_log = string.Empty;
             if (HelperFunc.IsGZipContent(ctx))
             {
                 // Gzipped request bodies are unpacked before parsing.
                 content = HelperFunc.GUnZipToString(ctx.Request.InputStream);
                 if (IsDebugQuery())
                 {
-                    xx = "gzip content;";
+                    debug_log = "gzip content;";
                 }
             }
             else
@@ -335,13 +335,13 @@ namespace ajaxLib.QueryService
                 content = CFuncs.ReadFromStream(ctx.Request.InputStream);
                 if (IsDebugQuery())
                 {
-                    xx = "non-gzip content;";
+                    debug_log = "non-gzip content;";
                 }
             }
-            xx += "Request.ContentLength={0};".FormatString(ctx.Request.ContentLength);
+            debug_log += "Request.ContentLength={0};".FormatString(ctx.Request.ContentLength);
             if (IsDebugQuery())
             {
-                xx += "content=" + content.ToStr() + ";";
+                debug_log += "content=" + content.ToStr() + ";";
             }
 
 
@@ -354,10 +354,10 @@ namespace ajaxLib.QueryService
             {
                 query = new JObject();
                 // pick the query string variables
-                var ans = ctx.Request.QueryString.AllKeys;
-                if (ans != null)
+                var keys = ctx.Request.QueryString.AllKeys;
+                if (keys != null)
                 {
-                    foreach (var k in ans)
+                    foreach (var k in keys)
                     {
                         query[k] = ctx.Request.QueryString[k].ToStr();
                     }
@@ -369,15 +369,15 @@ namespace ajaxLib.QueryService
                     if (content.Contains("="))
                     {
                         var pairs = content.Split('&');
-                        string[] pp;
+                        string[] kv;
                         foreach (var pair in pairs)
                         {
                             try
                             {
-                                // A pair with no "=" throws on pp[1] and is skipped; a value
+                                // A pair with no "=" throws on kv[1] and is skipped; a value
                                 // holding "=" keeps only the part before the next "=".
-                                pp = pair.Split('=');
-                                query[pp[0]] = System.Web.HttpUtility.UrlDecode(pp[1]);
+                                kv = pair.Split('=');
+                                query[kv[0]] = System.Web.HttpUtility.UrlDecode(kv[1]);
                             }
                             catch { }
                         }
@@ -388,13 +388,13 @@ namespace ajaxLib.QueryService
             {
                 if (query != null)
                 {
-                    xx += "json=" + query.ToStr();
+                    debug_log += "json=" + query.ToStr();
                 }
                 else
                 {
-                    xx += "json=null";
+                    debug_log += "json=null";
                 }
-                CLogEx.AppendAuditLog(xx);
+                CLogEx.AppendAuditLog(debug_log);
             }
 
             return query;
@@ -424,10 +424,10 @@ namespace ajaxLib.QueryService
                 if (_enable_cors.HasValue == false)
                 {
 
-                    string x = CFuncs.ReadConfig("ajaxLib.QueryService.queryBase.EnableCORS");
-                    if (x.IsEmpty())
-                        x = "0";
-                    _enable_cors = x.ToBool();
+                    string config_value = CFuncs.ReadConfig("ajaxLib.QueryService.queryBase.EnableCORS");
+                    if (config_value.IsEmpty())
+                        config_value = "0";
+                    _enable_cors = config_value.ToBool();
                 }
                 return _enable_cors.Value;
             }
@@ -439,9 +439,9 @@ namespace ajaxLib.QueryService
 
         public static void DumpHeader(HttpContext context)
         {
-            string[] ans = context.Request.Headers.AllKeys;
+            string[] keys = context.Request.Headers.AllKeys;
 
-            foreach (string k in ans)
+            foreach (string k in keys)
             {
                 Debug.WriteLine(string.Format("{0}-k={1}, v={2}", DateTime.Now.ToString("d/MMM/yy @ HH:mm:ss.fff"), k, context.Request.Headers[k]));
             }
@@ -454,10 +454,10 @@ namespace ajaxLib.QueryService
             if (_db_rest_api_enable.HasValue == false)
             {
 
-                string x = CFuncs.ReadConfig("db_rest_api_enable");
-                if (x.IsEmpty())
-                    x = "0";
-                _db_rest_api_enable = x.ToBool();
+                string config_value = CFuncs.ReadConfig("db_rest_api_enable");
+                if (config_value.IsEmpty())
+                    config_value = "0";
+                _db_rest_api_enable = config_value.ToBool();
             }
             return _db_rest_api_enable.Value;
 

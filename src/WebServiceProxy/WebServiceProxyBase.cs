@@ -341,11 +341,11 @@ namespace ajaxLib.WebServiceProxy
             string boundary = "----------------------------" +
                 DateTime.Now.Ticks.ToString("x");
 
-            HttpWebRequest httpWebRequest2 = (HttpWebRequest)WebRequest.Create(url);
-            httpWebRequest2.ContentType = "multipart/form-data; boundary=" + boundary;
-            httpWebRequest2.Method = "POST";
-            httpWebRequest2.KeepAlive = true;
-            httpWebRequest2.Credentials =
+            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+            httpWebRequest.ContentType = "multipart/form-data; boundary=" + boundary;
+            httpWebRequest.Method = "POST";
+            httpWebRequest.KeepAlive = true;
+            httpWebRequest.Credentials =
                     System.Net.CredentialCache.DefaultCredentials;
 
             Stream memStream = new System.IO.MemoryStream();
@@ -377,14 +377,14 @@ namespace ajaxLib.WebServiceProxy
                 }
 
                 // the last part ends with the closing boundary
-                var boundarybytes2 = i < files.Length - 1 ? boundarybytes : System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
-                memStream.Write(boundarybytes2, 0, boundarybytes2.Length);
+                var nextboundarybytes = i < files.Length - 1 ? boundarybytes : System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+                memStream.Write(nextboundarybytes, 0, nextboundarybytes.Length);
                 fileStream.Close();
             }
 
-            httpWebRequest2.ContentLength = memStream.Length;
+            httpWebRequest.ContentLength = memStream.Length;
 
-            Stream requestStream = httpWebRequest2.GetRequestStream();
+            Stream requestStream = httpWebRequest.GetRequestStream();
 
             memStream.Position = 0;
             byte[] tempBuffer = new byte[memStream.Length];
@@ -394,16 +394,16 @@ namespace ajaxLib.WebServiceProxy
             requestStream.Write(tempBuffer, 0, tempBuffer.Length);
             requestStream.Close();
 
-            WebResponse webResponse2 = httpWebRequest2.GetResponse();
+            WebResponse webResponse = httpWebRequest.GetResponse();
 
-            Stream stream2 = webResponse2.GetResponseStream();
+            Stream responseStream = webResponse.GetResponseStream();
 
-            StreamReader reader2 = new StreamReader(stream2);
+            StreamReader reader = new StreamReader(responseStream);
 
-            String queryResult = reader2.ReadToEnd();
+            String queryResult = reader.ReadToEnd();
 
-            stream2.Dispose();
-            reader2.Dispose();
+            responseStream.Dispose();
+            reader.Dispose();
 
             return queryResult;
         }

@@ -114,7 +114,7 @@ namespace ajaxLib.QueryService.DbRestApi {
     private void DoParse_step_param(DataSet ds) {
       DataTable tb = ds.Tables[2];
       AjaxCmdSettingsStepParam p;
-      bool? b = null;
+      bool? has_enc_column = null;
       foreach (AjaxCmdSettingsStep s in steps) {
         // Select never returns null, so every step gets a param list, possibly empty.
         DataRow[] parms = tb.Select("ajax_cmd_step_id={0}".FormatString(s.step_id.ToSql()));
@@ -134,10 +134,10 @@ namespace ajaxLib.QueryService.DbRestApi {
             p.get_value_from_prev_step = row["get_value_from_prev_step"].ToInt();
             // The check for the optional enc column is done once, on the first param row, and
             // reused for all later rows and steps.
-            if (b.HasValue.IsFalse()) {
-              b = row.IsFieldExist("enc");
+            if (has_enc_column.HasValue.IsFalse()) {
+              has_enc_column = row.IsFieldExist("enc");
             }
-            if (b.Value) {
+            if (has_enc_column.Value) {
               p.enc = row["enc"].ToInt();
             }
           }
