@@ -48,9 +48,9 @@ namespace ajaxLib {
             string cnt = string.Empty;
             string f = context.Request.PhysicalPath;
 
-            MinifyRequestArgs config_key = new MinifyRequestArgs(context, null);
+            MinifyRequestArgs args = new MinifyRequestArgs(context, null);
             // The cache key is "minify_" plus the physical path.
-            config_key.ChangeCode(f);
+            args.ChangeCode(f);
             if (CFuncs.IsFileExists(f)) {
                 DateTime max_modified_on = CFuncs.GetFileModificationTime(f);
                 try {
@@ -74,11 +74,11 @@ namespace ajaxLib {
                     // leave this blank
                 }
 
-                HelperFunc.AjaxCacheObject cache_ajax = HelperFunc.GetCacheObject(config_key);
+                HelperFunc.AjaxCacheObject cache_ajax = HelperFunc.GetCacheObject(args);
                 if (cache_ajax != null) {
                     cnt = cache_ajax.data as string;
                     if (cache_ajax.content_type.IsNotEmpty()) {
-                        config_key.context.Response.ContentType = cache_ajax.content_type;
+                        args.context.Response.ContentType = cache_ajax.content_type;
                     }
                 }
                 // A cache miss or an empty cached string reads the file again. Only registered
@@ -92,20 +92,20 @@ namespace ajaxLib {
                     }
                     string ext = CFuncs.GetFileExt(f).ToLower();
                     if (ext == ".css") {
-                        config_key.context.Response.ContentType = "text/css";
-                        config_key.content_type = "text/css";
+                        args.context.Response.ContentType = "text/css";
+                        args.content_type = "text/css";
                     } else if (ext == ".js") {
-                        config_key.context.Response.ContentType = "text/javascript";
-                        config_key.content_type = "text/javascript";
+                        args.context.Response.ContentType = "text/javascript";
+                        args.content_type = "text/javascript";
                     } else if (ext == ".html" || ext == ".htm") {
-                        config_key.context.Response.ContentType = "text/html";
-                        config_key.content_type = "text/html";
+                        args.context.Response.ContentType = "text/html";
+                        args.content_type = "text/html";
                     }
                     // Empty content is never cached, so an empty file is read on every request.
                     if (s2.Length > 0) {
                         // cache for a few minutes, the cache dependency drops it when the file changes
                         CacheDependency cd = new CacheDependency(f);
-                        HelperFunc.Cache(config_key, s2, _default_cache_data_expiry_minute, cd);
+                        HelperFunc.Cache(args, s2, _default_cache_data_expiry_minute, cd);
                     }
                     cnt = s2;
 
@@ -131,8 +131,8 @@ namespace ajaxLib {
                 type = MinifyContentTypeEnum.UKNOWN;
             }
             string cnt = CFuncs.ReadFromFile(f);
-            CMinifier cp = new CMinifier();
-            return cp.MinifyContents(cnt, type);
+            CMinifier minifier = new CMinifier();
+            return minifier.MinifyContents(cnt, type);
         }
 
 

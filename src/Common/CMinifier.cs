@@ -19,12 +19,12 @@ namespace ajaxLib.Common {
       String[] Lines;
       int k;
       bool skipLine;
-      bool isNewLine;
+      bool outsideComment;
       bool breakAfter;
       string str;
       Lines = contents0.Split('\n');
       skipLine = false;
-      isNewLine = true;
+      outsideComment = true;
       breakAfter = false;
       k = -1;
       try {
@@ -32,7 +32,7 @@ namespace ajaxLib.Common {
         while(k + 1 < Lines.Length) {
           k = k + 1;
           str = Lines[k].Trim().Replace(": ", ":");
-          if(isNewLine) {
+          if(outsideComment) {
             skipLine = false;
           }
           // Trim already removes a trailing '\r' from CRLF input, so a blank CRLF line is caught
@@ -46,15 +46,15 @@ namespace ajaxLib.Common {
           else if(str.StartsWith("/*") && (!str.Contains("*/") || str.IndexOf("*/") == str.Length - 2)) {
             skipLine = true;
             if(!str.Contains("*/")) {
-              isNewLine = false;
+              outsideComment = false;
             }
             else {
-              isNewLine = true;
+              outsideComment = true;
             }
           }
-          else if(!isNewLine && str.EndsWith("*/")) {
+          else if(!outsideComment && str.EndsWith("*/")) {
             skipLine = true;
-            isNewLine = true;
+            outsideComment = true;
           }
           else if(str.EndsWith("{")) {
             breakAfter = false;
@@ -89,17 +89,17 @@ namespace ajaxLib.Common {
       String[] Lines;
       int k;
       bool skipLine;
-      bool isNewLine;
+      bool outsideComment;
       string str;
       Lines = contents0.Split('\n');
       skipLine = false;
-      isNewLine = true;
+      outsideComment = true;
       k = -1;
       try {
         while(k + 1 < Lines.Length) {
           k = k + 1;
           str = Lines[k].Trim();
-          if(isNewLine) {
+          if(outsideComment) {
             skipLine = false;
           }
           if(str.Length ==  0 || str == "\r") {
@@ -108,15 +108,15 @@ namespace ajaxLib.Common {
           else if(str.StartsWith("<!--") && (!str.Contains("-->") || str.IndexOf("-->") == str.Length - 3)) {
             skipLine = true;
             if(!str.Contains("-->")) {
-              isNewLine = false;
+              outsideComment = false;
             }
             else {
-              isNewLine = true;
+              outsideComment = true;
             }
           }
-          else if(!isNewLine && str.EndsWith("-->")) {
+          else if(!outsideComment && str.EndsWith("-->")) {
             skipLine = true;
-            isNewLine = true;
+            outsideComment = true;
           }
           if(!skipLine) {
             sb.Append(str);
@@ -137,18 +137,18 @@ namespace ajaxLib.Common {
       String[] Lines;
       int k;
       bool skipLine, appendNewLine;
-      bool isNewLine;
+      bool outsideComment;
       string str;
       Lines = contents0.Split('\n');
       skipLine = false;
-      isNewLine = true;
+      outsideComment = true;
       k = -1;
       try {
         while(k + 1 < Lines.Length) {
           k = k + 1;
           str = Lines[k].Trim();
           appendNewLine = true;
-          if(isNewLine) {
+          if(outsideComment) {
             skipLine = false;
           }
           if(str.Length ==  0 || str == "\r") {
@@ -160,15 +160,15 @@ namespace ajaxLib.Common {
           else if(str.StartsWith("/*") && (!str.Contains("*/") || str.IndexOf("*/") == str.Length - 2)) {
             skipLine = true;
             if(!str.Contains("*/")) {
-              isNewLine = false;
+              outsideComment = false;
             }
             else {
-              isNewLine = true;
+              outsideComment = true;
             }
           }
-          else if(!isNewLine && str.EndsWith("*/")) {
+          else if(!outsideComment && str.EndsWith("*/")) {
             skipLine = true;
-            isNewLine = true;
+            outsideComment = true;
           }
           else {
             // Look ahead: when the next line only closes a block, no newline is written, so "}"

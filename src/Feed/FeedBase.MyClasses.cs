@@ -285,7 +285,7 @@ namespace ajaxLib.Feed
                 catch { }
             }
 
-            public async Task SendRawMsg(ArraySegment<byte> buffer2, bool throw_ex)
+            public async Task SendRawMsg(ArraySegment<byte> buffer, bool throw_ex)
             {
                 if (cxl_token == null) return;
                 try
@@ -297,7 +297,7 @@ namespace ajaxLib.Feed
                         {
                             try
                             {
-                                await socket.SendAsync(buffer2, WebSocketMessageType.Text, true, cxl_token.Token);
+                                await socket.SendAsync(buffer, WebSocketMessageType.Text, true, cxl_token.Token);
                                 break;
                             }
                             finally

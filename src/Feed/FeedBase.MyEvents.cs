@@ -20,14 +20,14 @@ namespace ajaxLib.Feed
             var buffer0 = new byte[buffer_size];
             var buffer = new ArraySegment<byte>(buffer0);
             IncomingMsgObject incoming_msg = null;
-            ByteArray buffer2 = null;
+            ByteArray msg_buffer = null;
             var socket = context.WebSocket;
             var sess_id = ToStr(context.Items["sess_id"]);
             var feed_id = ToStr(context.Items["feed_id"]);
             Action cleanup = () =>
             {
-                ByteArrayPool.ReturnSpace(buffer2);
-                buffer2 = null;
+                ByteArrayPool.ReturnSpace(msg_buffer);
+                msg_buffer = null;
                 incoming_msg.Reset();
                 Array.Clear(buffer0, 0, buffer0.Length);
             };
@@ -57,8 +57,8 @@ namespace ajaxLib.Feed
                         var receive_result = await socket.ReceiveAsync(buffer, cn.cxl_token.Token);
                         if (socket.State == WebSocketState.Open)
                         {
-                            if (buffer2 == null) buffer2 = ByteArrayPool.GetSpace();
-                            if (receive_result.Count + buffer2.Length > GetIncomingMsgSize())
+                            if (msg_buffer == null) msg_buffer = ByteArrayPool.GetSpace();
+                            if (receive_result.Count + msg_buffer.Length > GetIncomingMsgSize())
                             {
                                 incoming_msg.SetOutgoingMsg("Exceed maximum message size", MSG_FAILED);
                                 await cn.ReplyToCaller(incoming_msg, incoming_msg.msg.Clone());
@@ -66,11 +66,11 @@ namespace ajaxLib.Feed
                                 continue;
                             }
 
-                            buffer2.Append(buffer, receive_result.Count);
+                            msg_buffer.Append(buffer, receive_result.Count);
                             msg_partial = !receive_result.EndOfMessage;
                             if (msg_partial) continue;
 
-                            await DoProcessIncomingRequest(cn, incoming_msg, buffer2, receive_result);
+                            await DoProcessIncomingRequest(cn, incoming_msg, msg_buffer, receive_result);
                             if (incoming_msg.kill_connection) break;
                         }
                         else if (socket.State == WebSocketState.CloseReceived)

@@ -90,14 +90,14 @@ namespace ajaxLib.Feed
         private static void DoCcSysAdminChannel(Object state)
         {
             ArraySegment<byte> buffer;
-            var state2 = state as SysAdminMsgObject;
-            if (state2 == null) return;
+            var sa_msg = state as SysAdminMsgObject;
+            if (sa_msg == null) return;
             MyConnectionObject[] l;
             lock (_channel_sa_lock_obj)
             {
                 l = _channel_sa.conn_list.ToArray();
             }
-            buffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(ToJSON(state2)));
+            buffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(ToJSON(sa_msg)));
             foreach (var sa in l)
             {
                 Task.Run(async () =>
@@ -109,7 +109,7 @@ namespace ajaxLib.Feed
             {
                 try
                 {
-                    OnCcSysAdmin(state2);
+                    OnCcSysAdmin(sa_msg);
                 }
                 catch { }
             }

@@ -23,7 +23,7 @@ namespace ajaxLib.WebServiceProxy
         private WebServiceProxyResponse async_result;
 
         private static bool? _debug_query;
-        private static bool? _disable_gzip;
+        private static bool? _gzip_enable;
 
         public WebServiceProxyBase()
         {
@@ -424,16 +424,16 @@ namespace ajaxLib.WebServiceProxy
 
         private static bool IsGZipEnable()
         {
-            if (_disable_gzip.HasValue == false)
+            if (_gzip_enable.HasValue == false)
             {
-                string sz = CFuncs.ReadConfig("disable_gzip");
-                if (sz.IsEmpty())
+                string config_value = CFuncs.ReadConfig("disable_gzip");
+                if (config_value.IsEmpty())
                 {
-                    sz = "0";
+                    config_value = "0";
                 }
-                _disable_gzip = !sz.ToBool();
+                _gzip_enable = !config_value.ToBool();
             }
-            return _disable_gzip.Value;
+            return _gzip_enable.Value;
         }
     }
 
